@@ -1,0 +1,42 @@
+using System;
+
+namespace DpsMeter.Core.Models;
+
+/// <summary>Immutable normalized combat event.</summary>
+public sealed record CombatEvent(
+    CombatEventKind Kind,
+    DateTimeOffset Timestamp,
+    int ActorId = 0,
+    int TargetId = 0,
+    long Amount = 0,
+    uint SkillId = 0,
+    string? ActorName = null,
+    string? TargetName = null,
+    string? SkillName = null,
+    string? ClassName = null,
+    string? EventId = null,
+    bool? IsCritical = null,
+    bool? IsBackAttack = null,
+    bool? IsPerfectHit = null,
+    bool IsPeriodic = false,
+    TimeSpan? Duration = null,
+    int EffectId = 0,
+    bool IsDebuff = false,
+    int OwnerId = 0,
+    int HitCount = 1,
+    bool? IsPlayer = null,
+    bool IsBoss = false,
+    long? CurrentHp = null,
+    long? MaxHp = null,
+    bool? IsLocalPlayer = null,
+    TimeSpan? CooldownRemaining = null,
+    bool? IsInCombat = null,
+    int EffectInstanceId = 0,
+    byte? EffectLevel = null,
+    long? EffectExpiresAtRaw = null,
+    long? RawDurationMilliseconds = null,
+    uint RawSkillId = 0,
+    bool IsInitialState = false,
+    long? ReportedAmount = null,
+    long? AbsorbedAmount = null,
+    bool IsSourceUnknown = false);

@@ -1,0 +1,10 @@
+namespace DpsMeter.Core.Models;
+
+/// <summary>
+/// Serialized as an integer by default; keep Party first to preserve zero.
+/// </summary>
+public enum GroupKind
+{
+    Party,
+    Raid
+}

@@ -1,0 +1,57 @@
+namespace DpsMeter.Core.Models;
+
+/// <summary>Identifies whether a group packet referred to a party or raid roster.</summary>
+public enum GroupKind : byte
+{
+    /// <summary>Multiplayer party.</summary>
+    Party = 0,
+
+    /// <summary>Multiplayer raid roster.</summary>
+    Raid = 1,
+}
+
+/// <summary>One observed member from a party or raid roster packet.</summary>
+/// <param name="EntityId">Entity id as observed in the packet.</param>
+/// <param name="Name">Character name.</param>
+/// <param name="WorkshopId">Workshop id when available.</param>
+/// <param name="Stance">Raw observed stance value; -1 when absent.</param>
+/// <param name="ActivityIndex">Raw observed activity index; 0 when absent or unknown.</param>
+/// <param name="ClassName">Resolved class name, if the workshop id was recognized.</param>
+public sealed record GroupMember(
+    int EntityId,
+    string Name,
+    ulong WorkshopId,
+    sbyte Stance,
+    ushort ActivityIndex,
+    string? ClassName);
+
+/// <summary>
+/// Group membership snapshot for a party or raid.
+/// </summary>
+/// <param name="Timestamp">Wall-clock time the engine observed the packet.</param>
+/// <param name="GroupId">Group id.</param>
+/// <param name="Kind">Whether the roster was a party or a raid.</param>
+/// <param name="Members">Members in packet order.</param>
+/// <param name="IsComplete">True when decoding completed cleanly.</param>
+public sealed record GroupRosterObserved(
+    DateTimeOffset Timestamp,
+    long GroupId,
+    GroupKind Kind,
+    IReadOnlyList<GroupMember> Members,
+    bool IsComplete)
+    : GameMetadata(Timestamp);
+
+/// <summary>One compact member row from a party summary.</summary>
+/// <param name="Name">Character name.</param>
+/// <param name="ClassName">Class name.</param>
+public sealed record PartySummaryMember(string Name, string ClassName);
+
+/// <summary>
+/// Small party-members summary.
+/// </summary>
+/// <param name="Timestamp">Wall-clock time the engine observed the packet.</param>
+/// <param name="Members">Members with their names and classes as reported by the packet.</param>
+public sealed record PartySummaryObserved(
+    DateTimeOffset Timestamp,
+    IReadOnlyList<PartySummaryMember> Members)
+    : GameMetadata(Timestamp);

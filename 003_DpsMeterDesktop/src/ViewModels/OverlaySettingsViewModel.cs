@@ -1,0 +1,48 @@
+using System.Windows.Input;
+using DpsMeter.Core.Models;
+using WinColor = System.Windows.Media.Color;
+using WinColorConverter = System.Windows.Media.ColorConverter;
+
+namespace DpsMeter.Desktop.ViewModels;
+
+public sealed record WindowChoice(string Key, string Label);
+
+public sealed class NextBossChoice(string key, string name, BossLootGrade grade, int? regionId, bool selected, Action<NextBossChoice> changed) : ObservableObject
+{
+    private bool enabled = selected;
+
+    public string Key => key;
+    public string Name => name;
+    public BossLootGrade Grade => grade;
+    /// <summary>
+    /// A null or unlisted region id falls to the catch-all label.
+    /// </summary>
+    public string Region => regionId switch
+    {
+        1010 => "Élyséens",
+        20 => "Abysses",
+        1110 => "Asmodiens",
+        _ => "Zone inconnue"
+    };
+    /// <summary>
+    /// Any grade other than Uncommon, Rare or Epic gets the grey fallback.
+    /// </summary>
+    public string Color => grade switch
+    {
+        DpsMeter.Core.Models.BossLootGrade.Uncommon => "#51D878",
+        DpsMeter.Core.Models.BossLootGrade.Rare => "#66ADFF",
+        DpsMeter.Core.Models.BossLootGrade.Epic => "#F3CC59",
+        _ => "#A5B0BB"
+    };
+
+    public bool Selected
+    {
+        get => enabled;
+        set
+        {
+            // Notifies the owner only on a real change.
+            if (!Set(ref enabled, value)) return;
+            changed(this);
+        }
+    }
+}
