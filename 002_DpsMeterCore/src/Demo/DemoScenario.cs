@@ -25,10 +25,10 @@ public static class DemoScenario
             ["Flamme astrale", "Onde de givre", "Météore", "Auto-attaque"],
             ["Jugement", "Lumière sacrée", "Étincelle", "Auto-attaque"]
         ];
-        for (var p = 0; p < names.Length; p++) events.Add(new(CombatEventKind.PartyMember, start, p + 1, 0, 0, 0, names[p], Class: classes[p], IsPlayer: true));
-        events.Add(new(CombatEventKind.PartyMember, start, 99, 0, 0, 0, "Général Tiamat", IsPlayer: false, IsBoss: true));
-        events.Add(new(CombatEventKind.PartyMember, start, 100, 0, 0, 0, "Garde draconique", IsPlayer: false));
-        events.Add(new(CombatEventKind.Enemy, start, 0, 0, 0, 0, TargetName: "Général Tiamat"));
+        for (var p = 0; p < names.Length; p++) events.Add(new(CombatEventKind.EntityDiscovered, start, p + 1, 0, 0, 0, names[p], ClassName: classes[p], IsPlayer: true));
+        events.Add(new(CombatEventKind.EntityDiscovered, start, 99, 0, 0, 0, "Général Tiamat", IsPlayer: false, IsBoss: true));
+        events.Add(new(CombatEventKind.EntityDiscovered, start, 100, 0, 0, 0, "Garde draconique", IsPlayer: false));
+        events.Add(new(CombatEventKind.CombatStarted, start, 0, 0, 0, 0, TargetName: "Général Tiamat"));
         for (var p = 0; p < names.Length; p++)
         {
             var endTotal = totals[p];
@@ -49,27 +49,27 @@ public static class DemoScenario
                 // leave 33,469 for hit 63.
                 var destroyedHp = hit == 63 ? endTotal : totals[p] / 64;
                 endTotal -= destroyedHp;
-                if (!isDot) events.Add(new(CombatEventKind.SkillUse, t, p + 1, 99, 0, skillId, SkillName: skills[p][skillIndex]));
+                if (!isDot) events.Add(new(CombatEventKind.SkillCast, t, p + 1, 99, 0, skillId, SkillName: skills[p][skillIndex]));
                 // Every ninth hit lands on the guard (id 100) instead of the boss (id 99).
                 events.Add(new(CombatEventKind.Damage, t.AddMilliseconds(20), p + 1, hit % 9 == 0 ? 100 : 99, destroyedHp, skillId, SkillName: skills[p][skillIndex],
-                    IsCritical: hit % 4 == 0, IsSpecial: p == 2 ? hit % 3 == 0 : null, IsBackAttack: hit % 7 == 0, IsDot: isDot, HitId: $"demo-{p}-{hit}"));
+                    IsCritical: hit % 4 == 0, IsPerfectHit: p == 2 ? hit % 3 == 0 : null, IsBackAttack: hit % 7 == 0, IsPeriodic: isDot, EventId: $"demo-{p}-{hit}"));
             }
-            events.Add(new(CombatEventKind.Debuff, start.AddSeconds(p * 0.3), 6, p + 1, 0, 0, SkillName: "Bénédiction de lumière", SkillDuration: TimeSpan.FromSeconds(12), BuffId: 501));
-            events.Add(new(CombatEventKind.Debuff, start.AddSeconds(10 + p * 0.2), 6, p + 1, 0, 0, SkillName: "Bénédiction de lumière", SkillDuration: TimeSpan.FromSeconds(18), BuffId: 501));
-            events.Add(new(CombatEventKind.Heal, start.AddSeconds(26), 6, p + 1, 0, 0, BuffId: 501));
+            events.Add(new(CombatEventKind.BuffApplied, start.AddSeconds(p * 0.3), 6, p + 1, 0, 0, SkillName: "Bénédiction de lumière", Duration: TimeSpan.FromSeconds(12), EffectId: 501));
+            events.Add(new(CombatEventKind.BuffApplied, start.AddSeconds(10 + p * 0.2), 6, p + 1, 0, 0, SkillName: "Bénédiction de lumière", Duration: TimeSpan.FromSeconds(18), EffectId: 501));
+            events.Add(new(CombatEventKind.BuffRemoved, start.AddSeconds(26), 6, p + 1, 0, 0, EffectId: 501));
             for (var pulse = 0; pulse < 8; pulse++)
             {
                 events.Add(new(CombatEventKind.Damage, start.AddSeconds(1 + pulse * 3), 99, p + 1, 4100 + p * 360, 900, SkillName: "Souffle draconique"));
-                events.Add(new(CombatEventKind.ManaRestore, start.AddSeconds(1.5 + pulse * 3), 6, p + 1, 5100 + p * 400, 601, SkillName: "Soin de groupe", IsCritical: pulse % 3 == 0, IsDot: pulse % 2 == 0));
+                events.Add(new(CombatEventKind.Heal, start.AddSeconds(1.5 + pulse * 3), 6, p + 1, 5100 + p * 400, 601, SkillName: "Soin de groupe", IsCritical: pulse % 3 == 0, IsPeriodic: pulse % 2 == 0));
             }
         }
-        events.Add(new(CombatEventKind.Debuff, start.AddSeconds(2), 3, 99, 0, 0, SkillName: "Poison des ombres", SkillDuration: TimeSpan.FromSeconds(24), BuffId: 502, IsMapOrBossSkill: true));
-        events.Add(new(CombatEventKind.HpDamageShield, start.AddSeconds(5), 1, 2, 18_500, 108, SkillName: "Rempart céleste"));
-        events.Add(new(CombatEventKind.HpDamageShield, start.AddSeconds(11), 6, 1, 12_400, 602, SkillName: "Bouclier de lumière"));
-        events.Add(new(CombatEventKind.MpDamageShield, start.AddSeconds(7), 2, 99, 0, 207));
-        events.Add(new(CombatEventKind.MpDamageShield, start.AddSeconds(17), 1, 99, 0, 107));
-        events.Add(new(CombatEventKind.ResurrectionRequest, start.AddSeconds(27), 99, 6, 0, 0));
-        events.Add(new(CombatEventKind.PlayerDeath, start.AddSeconds(32), 0, 0, 0, 0));
+        events.Add(new(CombatEventKind.BuffApplied, start.AddSeconds(2), 3, 99, 0, 0, SkillName: "Poison des ombres", Duration: TimeSpan.FromSeconds(24), EffectId: 502, IsDebuff: true));
+        events.Add(new(CombatEventKind.Absorb, start.AddSeconds(5), 1, 2, 18_500, 108, SkillName: "Rempart céleste"));
+        events.Add(new(CombatEventKind.Absorb, start.AddSeconds(11), 6, 1, 12_400, 602, SkillName: "Bouclier de lumière"));
+        events.Add(new(CombatEventKind.Interrupt, start.AddSeconds(7), 2, 99, 0, 207));
+        events.Add(new(CombatEventKind.Interrupt, start.AddSeconds(17), 1, 99, 0, 107));
+        events.Add(new(CombatEventKind.Death, start.AddSeconds(27), 99, 6, 0, 0));
+        events.Add(new(CombatEventKind.CombatEnded, start.AddSeconds(32), 0, 0, 0, 0));
         // Events are appended grouped by player, so sorting by timestamp is what interleaves them
         // into one timeline; OrderBy is stable, so a skill use and a hit at equal times keep their
         // insertion order.

@@ -539,12 +539,12 @@ public sealed class CombatEngine
 
     private bool IsConfirmed(CombatEvent e, DateTimeOffset through)
         => explicitStart || IsMetadata(e.Kind) ||
-           (e.Kind is >= CombatEventKind.EffectApplied and <= CombatEventKind.EffectRemoved) ||
+           (e.Kind is >= CombatEventKind.BuffApplied and <= CombatEventKind.BuffRemoved) ||
            e.Timestamp <= through;
 
     private static bool IsMetadata(CombatEventKind kind)
         => kind is CombatEventKind.EntityDiscovered or CombatEventKind.SummonMapped or
-            CombatEventKind.SkillObserved or CombatEventKind.EntityDeleted or CombatEventKind.EntityLifeReturned;
+            CombatEventKind.CooldownStarted or CombatEventKind.BattleStateUpdated or CombatEventKind.HealthUpdated;
 
     private void StoreObservation(CombatEvent observation)
     {
@@ -577,7 +577,7 @@ public sealed class CombatEngine
 
     private void BufferBeforeCombat(CombatEvent observation)
     {
-        if (observation.Kind is not (CombatEventKind.Cast or CombatEventKind.Buff or CombatEventKind.Interrupt))
+        if (observation.Kind is not (CombatEventKind.SkillCast or CombatEventKind.BuffApplied or CombatEventKind.Interrupt))
             return;
 
         while (preCombatEvents.TryPeek(out var oldest) &&
@@ -811,7 +811,7 @@ public sealed class CombatEngine
                 MaxHp = previous?.MaxHp,
                 IsLocalPlayer = observation.IsLocalPlayer ?? previous?.IsLocalPlayer ?? false,
                 HealthObservedAt = previous?.HealthObservedAt ?? default,
-                Cooldowns = previous?.Cooldowns ?? new()
+                Cooldowns = previous?.Cooldowns ?? new Dictionary<uint, CooldownInfo>()
             };
             if ((observation.CurrentHp is not null || observation.MaxHp is not null) &&
                 observation.Timestamp >= entity.HealthObservedAt)
@@ -877,9 +877,9 @@ public sealed class CombatEngine
         e.CurrentHp is null or >= 0 &&
         e.MaxHp is null or >= 0 &&
         (e.CurrentHp is null || e.MaxHp is null || e.CurrentHp <= e.MaxHp) &&
-        ((e.Kind is not (CombatEventKind.Heal or CombatEventKind.Cast)) ||
+        ((e.Kind is not (CombatEventKind.Heal or CombatEventKind.SkillCast)) ||
          !e.IsSourceUnknown || e.TargetId > 0) &&
-        ((e.Kind is not (CombatEventKind.Damage or CombatEventKind.Heal or CombatEventKind.Cast or CombatEventKind.Buff or CombatEventKind.Interrupt)) ||
+        ((e.Kind is not (CombatEventKind.Damage or CombatEventKind.Heal or CombatEventKind.SkillCast or CombatEventKind.BuffApplied or CombatEventKind.Interrupt)) ||
          e.ActorId > 0 ||
-         e.IsSourceUnknown && e.TargetId > 0 && (e.Kind is CombatEventKind.Heal or CombatEventKind.Cast));
+         e.IsSourceUnknown && e.TargetId > 0 && (e.Kind is CombatEventKind.Heal or CombatEventKind.SkillCast));
 }

@@ -15,7 +15,7 @@ internal sealed class ObservedEffectState
 
     public void Observe(CombatEvent observation)
     {
-        if (observation.Kind is not CombatEventKind.BuffGained and not CombatEventKind.DebuffGained and not CombatEventKind.BuffRemoved)
+        if (observation.Kind is not CombatEventKind.BuffApplied and not CombatEventKind.BuffRemoved)
             return;
         EffectKey key = Key(observation);
         if (observation.Kind == CombatEventKind.BuffRemoved)

@@ -5,6 +5,6 @@ namespace DpsMeter.Core.Models;
 /// </summary>
 public enum GroupKind
 {
-    Party,
-    Raid
+    Party = 0,
+    Raid = 1
 }

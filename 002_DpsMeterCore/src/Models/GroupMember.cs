@@ -10,7 +10,20 @@ namespace DpsMeter.Core.Models;
 /// </summary>
 public sealed record GroupMember(
     int ActorId,
-    string Name,
-    string ClassName,  // e.g. "CLASS_SWORDSMAN"; empty when missing
+    string? Name,
+    string? ClassName,  // e.g. "CLASS_SWORDSMAN"; empty when missing
     int Subgroup,      // 0-based; -1 when missing
-    int Slot);         // 0-3 within a subgroup; -1 when missing
+    int Slot)          // 0-3 within a subgroup; -1 when missing
+{
+    /// <summary>Entity id as observed in a roster packet; the same as <see cref="ActorId"/>.</summary>
+    public int EntityId => ActorId;
+
+    /// <summary>Workshop id when available.</summary>
+    public ulong WorkshopId { get; init; }
+
+    /// <summary>Raw observed stance value; -1 when absent.</summary>
+    public sbyte Stance { get; init; } = -1;
+
+    /// <summary>Raw observed activity index; 0 when absent or unknown.</summary>
+    public ushort ActivityIndex { get; init; }
+}

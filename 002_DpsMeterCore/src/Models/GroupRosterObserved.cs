@@ -1,30 +1,5 @@
 namespace DpsMeter.Core.Models;
 
-/// <summary>Identifies whether a group packet referred to a party or raid roster.</summary>
-public enum GroupKind : byte
-{
-    /// <summary>Multiplayer party.</summary>
-    Party = 0,
-
-    /// <summary>Multiplayer raid roster.</summary>
-    Raid = 1,
-}
-
-/// <summary>One observed member from a party or raid roster packet.</summary>
-/// <param name="EntityId">Entity id as observed in the packet.</param>
-/// <param name="Name">Character name.</param>
-/// <param name="WorkshopId">Workshop id when available.</param>
-/// <param name="Stance">Raw observed stance value; -1 when absent.</param>
-/// <param name="ActivityIndex">Raw observed activity index; 0 when absent or unknown.</param>
-/// <param name="ClassName">Resolved class name, if the workshop id was recognized.</param>
-public sealed record GroupMember(
-    int EntityId,
-    string Name,
-    ulong WorkshopId,
-    sbyte Stance,
-    ushort ActivityIndex,
-    string? ClassName);
-
 /// <summary>
 /// Group membership snapshot for a party or raid.
 /// </summary>
