@@ -188,7 +188,11 @@ public sealed class SettingsViewModel : ObservableObject
     private string classColorsText = "";
     public IReadOnlyList<string> Profiles { get; } = new[] { "Global", "KoreaTaiwan" };
     public IReadOnlyList<string> Themes { get; } = new[] { "Obsidienne", "Bleu nuit", "Ardoise" };
-    public IReadOnlyList<ReminderSoundOption> SoundChoices { get; } = new[] { new ReminderSoundOption(ReminderSoundChoice.Automatic, "Automatique"), new ReminderSoundOption(ReminderSoundChoice.None, "Aucun"), new ReminderSoundOption(ReminderSoundChoice.Long, "Carillon"), new ReminderSoundOption(ReminderSoundChoice.Gate, "Portail"), new ReminderSoundOption(ReminderSoundChoice.Horn, "Cor") };
+    public IReadOnlyList<ReminderSoundOption> SoundChoices => SoundOptions;
+    /// <summary>
+    /// Shared with the reminders window.
+    /// </summary>
+    public static IReadOnlyList<ReminderSoundOption> SoundOptions { get; } = new[] { new ReminderSoundOption(ReminderSoundChoice.Automatic, "Automatique"), new ReminderSoundOption(ReminderSoundChoice.None, "Aucun"), new ReminderSoundOption(ReminderSoundChoice.Long, "Carillon"), new ReminderSoundOption(ReminderSoundChoice.Gate, "Portail"), new ReminderSoundOption(ReminderSoundChoice.Horn, "Cor") };
     public IReadOnlyList<ReminderPositionChoice> ReminderPositions { get; } = new[] { new ReminderPositionChoice(ReminderPosition.BottomLeft, "Bas gauche"), new ReminderPositionChoice(ReminderPosition.BottomRight, "Bas droite"), new ReminderPositionChoice(ReminderPosition.TopLeft, "Haut gauche"), new ReminderPositionChoice(ReminderPosition.TopRight, "Haut droite"), new ReminderPositionChoice(ReminderPosition.TopCenter, "Haut au centre") };
     public ObservableCollection<BossReminderChoice> WorldBosses { get; } = [];
 
@@ -473,7 +477,14 @@ public sealed class SettingsViewModel : ObservableObject
         VisibleRows = appearance.VisibleRows,
         Theme = appearance.Theme,
         ReminderPosition = appearance.ReminderPosition,
-        ClassColors = new(appearance.ClassColors)
+        ClassColors = new(appearance.ClassColors),
+        // The other fields this screen edits: colours, hotkeys, metrics and capture.
+        PlayerColors = new(appearance.PlayerColors),
+        Hotkeys = new(appearance.Hotkeys),
+        VisibleMetrics = appearance.VisibleMetrics.ToList(),
+        CaptureAdapter = appearance.CaptureAdapter,
+        CapturePort = appearance.CapturePort,
+        CaptureProfile = appearance.CaptureProfile
     };
 
     public void SetClassColor(ColorChoice choice, string color)
