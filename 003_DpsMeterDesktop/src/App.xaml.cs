@@ -118,7 +118,7 @@ public partial class App:Application
   if(coordinator is null||coordinator.IsExiting)return;
   // The state is re-read on each click because the driver may have been installed since startup.
   npcapState=NpcapInstaller.GetInstallationState();
-  if(npcapState==NpcapInstallationState.Present){npcapSetupCompleted=true;coordinator.Session.ReportStatus("Npcap est installé. Relancez le compteur pour lire les combats.");}
+  if(npcapState==NpcapInstallationState.Available){npcapSetupCompleted=true;coordinator.Session.ReportStatus("Npcap est installé. Relancez le compteur pour lire les combats.");}
   else if(npcapState==NpcapInstallationState.Missing)NpcapSetupWindow.ShowIfMissingAsync(coordinator,npcapState,InstallNpcapAsync,RequestRestartAsync,npcapSetupLifetime.Token);
   RefreshNpcapSetupAction();
  }
@@ -126,7 +126,7 @@ public partial class App:Application
  {
   npcapInstaller??=new NpcapInstaller();
   var result=await npcapInstaller.InstallAsync(token);
-  if(result.Status is NpcapInstallStatus.Completed or NpcapInstallStatus.RestartRequired)
+  if(result.Status is NpcapInstallStatus.Installed or NpcapInstallStatus.RestartRequired)
   {
    npcapSetupCompleted=true;
    coordinator?.Session.ReportStatus(result.Status==NpcapInstallStatus.RestartRequired?result.Message:"Npcap est installé. Relancez le compteur pour lire les combats.");

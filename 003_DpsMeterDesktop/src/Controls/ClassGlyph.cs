@@ -59,7 +59,7 @@ public sealed class ClassGlyph : FrameworkElement
         {
             if (!Artwork.TryGetValue(asset, out var icon))
             {
-                icon = new BitmapImage(new Uri($"pack://application:,,,/TelraVik;component/Assets/Classes/{asset}.png", UriKind.Absolute));
+                icon = new BitmapImage(new Uri($"pack://application:,,,/VaeMeter;component/Assets/Classes/{asset}.png", UriKind.Absolute));
                 icon.Freeze();
                 Artwork[asset] = icon;
             }

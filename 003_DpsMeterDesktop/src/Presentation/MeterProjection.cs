@@ -34,7 +34,7 @@ public static class MeterProjection
                 var named = group.Where(target => string.Equals(target.Name, title, StringComparison.OrdinalIgnoreCase))
                     .OrderBy(target => target.Name, StringComparer.Ordinal).FirstOrDefault();
                 // A missing MaxHp ranks as 0, so any entry with known health is preferred.
-                var representative = group.OrderByDescending(target => target.MaxHp ?? 0).ThenByDescending(target => target.MatchesTitle)
+                var representative = group.OrderByDescending(target => target.MaxHp ?? 0).ThenByDescending(target => string.Equals(target.Name, title, StringComparison.OrdinalIgnoreCase))
                     .ThenBy(target => target.Name, StringComparer.Ordinal).First();
                 // IsBoss is forced true because the representative may be an entry that no player
                 // flagged. Name takes the spelling that matches the title when one exists.
@@ -92,7 +92,7 @@ public static class MeterProjection
         }
 
         // Damage is returned even when it is not in the visible list.
-        return firstAvailable ?? MeterMetric.Damage;
+        return firstAvailable ?? MeterMetric.Dps;
     }
 
 
@@ -133,8 +133,8 @@ public static class MeterProjection
     {
         // The boss and damage scope apply only to the Damage metric. Other metrics use the raw
         // participant values.
-        var boss = metric == MeterMetric.Damage ? SelectMainBoss(bossReference ?? snapshot) : null;
-        var damageScope = metric == MeterMetric.Damage ? EncounterDamageScope.Create(bossReference ?? snapshot) : null;
+        var boss = metric == MeterMetric.Dps ? SelectMainBoss(bossReference ?? snapshot) : null;
+        var damageScope = metric == MeterMetric.Dps ? EncounterDamageScope.Create(bossReference ?? snapshot) : null;
         IEnumerable<ParticipantSnapshot> participants = snapshot.Participants.AsEnumerable();
         if (settings.DisplayFilter == "Soi")
         {
@@ -164,7 +164,7 @@ public static class MeterProjection
         return values.Select((x, i) => new RankingRow(i + 1, x.Participant, x.Value, Rate(x.Participant, metric, snapshot.DurationSeconds),
             maximum > 0 ? x.Value / maximum : 0, ResolveColor(x.Participant, settings), metric)
         {
-            HasRateWindow = snapshot.DurationSeconds > 0 || snapshot.DurationSeconds == 0 && metric is MeterMetric.Damage or MeterMetric.Hps or MeterMetric.Taken or MeterMetric.Absorbed,
+            HasRateWindow = snapshot.DurationSeconds > 0 || snapshot.DurationSeconds == 0 && metric is MeterMetric.Dps or MeterMetric.Hps or MeterMetric.Taken or MeterMetric.Absorbed,
             BossHealth = ContributionToBoss(x.Participant, boss),
             DamageScopeLabel = damageScope?.Label ?? ""
         }).ToArray();

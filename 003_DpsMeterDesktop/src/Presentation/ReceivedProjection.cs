@@ -53,9 +53,9 @@ public static class ReceivedProjection
         {
             // Damage or healing that lands on one of the player's pets counts as received by the
             // player.
-            if (evt.Amount <= 0 || evt.Kind is not (CombatEventKind.HealingDone or CombatEventKind.DamageDone) ||
+            if (evt.Amount <= 0 || evt.Kind is not (CombatEventKind.Heal or CombatEventKind.Damage) ||
                 ResolveOwner(evt.TargetId) != playerId) continue;
-            var bucket = evt.Kind == CombatEventKind.HealingDone ? healing : damage;
+            var bucket = evt.Kind == CombatEventKind.Heal ? healing : damage;
             var source = evt.IsSourceUnknown ? 0 : ResolveOwner(evt.ActorId);
             var current = bucket.GetValueOrDefault(source);
             // Events whose HitCount is zero or negative still count as one hit.

@@ -15,7 +15,7 @@ public sealed partial class AppCoordinator : IDisposable
     private readonly Dictionary<Window, Point> initialWindowPositions = new();
     private readonly TrayService tray;
     private readonly DispatcherTimer positionTimer;
-    private DisplayMode expandedMode = DisplayMode.Expanded;
+    private DisplayMode expandedMode = DisplayMode.Full;
     private SettingsWindow? settingsWindow;
     private HistoryWindow? historyWindow;
     private Window? placementPreview;
@@ -131,7 +131,7 @@ public sealed partial class AppCoordinator : IDisposable
             Detail.Model.SelectPlayer(
                 self.Id,
                 Presentation.MeterMetric.Dps);
-            if (Session.Settings.Mode != DisplayMode.Collapsed)
+            if (Session.Settings.Mode != DisplayMode.Mini)
                 Detail.Show();
         }
         // initialized must be set before ApplySettings so size remembering and save scheduling
@@ -187,9 +187,9 @@ public sealed partial class AppCoordinator : IDisposable
         // mode goes to Expanded.
         SetDisplayMode(presentedMode switch
         {
-            DisplayMode.Compact => DisplayMode.Collapsed,
-            DisplayMode.Expanded => DisplayMode.Compact,
-            _ => DisplayMode.Expanded
+            DisplayMode.Compact => DisplayMode.Mini,
+            DisplayMode.Full => DisplayMode.Compact,
+            _ => DisplayMode.Full
         });
     }
 
@@ -202,7 +202,7 @@ public sealed partial class AppCoordinator : IDisposable
             {
                 // Pinning from Collapsed switches to the last expanded mode; otherwise it keeps
                 // the current mode.
-                SetDisplayMode(presentedMode == DisplayMode.Collapsed
+                SetDisplayMode(presentedMode == DisplayMode.Mini
                     ? expandedMode : presentedMode);
                 return;
             }
@@ -216,9 +216,9 @@ public sealed partial class AppCoordinator : IDisposable
         }
 
         Session.Settings.ExpansionPinned = false;
-        SetDisplayMode(presentedMode == DisplayMode.Collapsed
+        SetDisplayMode(presentedMode == DisplayMode.Mini
             ? expandedMode
-            : DisplayMode.Collapsed);
+            : DisplayMode.Mini);
     }
 
     private void SetDisplayMode(DisplayMode mode)
@@ -229,7 +229,7 @@ public sealed partial class AppCoordinator : IDisposable
         // Clearing the automatic mode lets the explicit choice take effect immediately.
         automaticMode = null;
         Session.Settings.Mode = mode;
-        if (mode == DisplayMode.Collapsed)
+        if (mode == DisplayMode.Mini)
             Session.Settings.ExpansionPinned = false;
         // Records the live-combat and history state at the moment of the manual choice.
         lastAutomaticState = (
@@ -247,22 +247,22 @@ public sealed partial class AppCoordinator : IDisposable
         var mode = automaticMode ?? Session.Settings.Mode;
         // expandedMode keeps the last non-collapsed mode, so leaving Collapsed returns to Compact
         // or Expanded as appropriate.
-        if (Session.Settings.Mode != DisplayMode.Collapsed)
+        if (Session.Settings.Mode != DisplayMode.Mini)
             expandedMode = Session.Settings.Mode;
-        if (mode != DisplayMode.Collapsed)
+        if (mode != DisplayMode.Mini)
             expandedMode = mode;
         // presentedMode still holds the previous mode here, so the detail window is only hidden or
         // shown on a real transition into or out of Collapsed. It is reshown only if the collapse
         // hid it.
-        if (mode == DisplayMode.Collapsed
-            && presentedMode != DisplayMode.Collapsed
+        if (mode == DisplayMode.Mini
+            && presentedMode != DisplayMode.Mini
             && Detail.IsVisible)
         {
             detailHiddenByCollapse = true;
             Detail.Hide();
         }
-        else if (mode != DisplayMode.Collapsed
-            && presentedMode == DisplayMode.Collapsed
+        else if (mode != DisplayMode.Mini
+            && presentedMode == DisplayMode.Mini
             && detailHiddenByCollapse)
         {
             detailHiddenByCollapse = false;
@@ -335,7 +335,7 @@ public sealed partial class AppCoordinator : IDisposable
     private void RememberExpandedSize()
     {
         if (!initialized || previewingSettings
-            || presentedMode != DisplayMode.Expanded)
+            || presentedMode != DisplayMode.Full)
         {
             return;
         }
@@ -638,8 +638,8 @@ public sealed partial class AppCoordinator : IDisposable
                     () => { },
                     Session.Settings.ReminderPosition,
                     SettingsForWindow("Alerts").Opacity,
-                    placementPreview: true,
-                    onManualMove: point =>
+                    persistent: true,
+                    moved: point =>
                         SavePreviewPosition("Alerts", point));
                 TrackWindow(placementPreview, "Alerts");
                 placementPreview.Show();

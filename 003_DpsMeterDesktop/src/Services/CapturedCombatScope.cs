@@ -38,9 +38,9 @@ internal sealed class CapturedCombatScope
         CombatEvent observation,
         IReadOnlyDictionary<int, int> summonOwners)
         => allPlayers ||
-           observation.Kind is CombatEventKind.Death or CombatEventKind.Resurrection
-               or CombatEventKind.EncounterStart or CombatEventKind.EncounterEnd
-               or CombatEventKind.ZoneChange ||
+           observation.Kind is CombatEventKind.Death or CombatEventKind.HealthUpdated
+               or CombatEventKind.CombatStarted or CombatEventKind.CombatEnded
+               or CombatEventKind.EntityDiscovered ||
            IsOwn(observation.ActorId, summonOwners) ||
            IsOwn(observation.TargetId, summonOwners) ||
            observation.OwnerId > 0 && players.Contains(observation.OwnerId);

@@ -17,12 +17,12 @@ public sealed class CombatSession : IDisposable
     private readonly DispatcherTimer timer;
     public GameWorldState World { get; } = new();
     private readonly NpcapCaptureService capture;
-    private readonly CombatEngine engine = new(MaximumActivityGap: null, MaximumRetainedEvents: 200_000, OwnsCompletedSnapshot: false);
+    private readonly CombatEngine engine = new(idleTimeout: null, maximumStoredEvents: 200_000, startOnHealing: false);
     private readonly AbyssPointFarmState abyssFarm = new();
     private readonly FamiliarProgressState familiarProgress = new();
     private static readonly Lazy<FamiliarCatalog> familiarsCatalog = new(FamiliarCatalog.LoadDefaultGlobal);
     private readonly LiveCombatClock liveCombatClock;
-    private readonly CaptureEventBuffer<CaptureObservation> captureEvents = new(maximumEvents: 100_000);
+    private readonly CaptureEventBuffer<CaptureObservation> captureEvents = new(capacity: 100_000);
     private readonly Dictionary<int, int> summonOwners = [];
     private readonly Dictionary<int, DateTimeOffset> summonObservedAt = [];
     private readonly object historySaveGate = new();
@@ -386,7 +386,7 @@ public sealed class CombatSession : IDisposable
             {
                 // Only positive actor ids are fed in as identities.
                 foreach (var member in roster.Members.Where(member => member.ActorId > 0))
-                    engine.Ingest(new CombatEvent(CombatEventKind.Identity, roster.Timestamp,
+                    engine.Ingest(new CombatEvent(CombatEventKind.EntityDiscovered, roster.Timestamp,
                         member.ActorId, 0, 0, 0, member.Name,
                         ClassName: member.ClassName, IsPlayer: true), true);
                 captureScope = null;
@@ -409,11 +409,11 @@ public sealed class CombatSession : IDisposable
         // A death forgets the target, or the actor when no positive target is given.
         if (observation.Kind == CombatEventKind.Death)
             familiarProgress.ForgetActor(observation.TargetId > 0 ? observation.TargetId : observation.ActorId, observation.Timestamp);
-        else if (observation.Kind == CombatEventKind.Identity && observation.IsPlayer == true)
+        else if (observation.Kind == CombatEventKind.EntityDiscovered && observation.IsPlayer == true)
             familiarProgress.ForgetActor(observation.ActorId, observation.Timestamp);
         if (observation.IsLocalPlayer == true && observation.Timestamp >= lastLocalConfirmedAt)
             lastLocalConfirmedAt = observation.Timestamp;
-        if (observation.Kind == CombatEventKind.SummonOwnershipObserved
+        if (observation.Kind == CombatEventKind.SummonMapped
             && observation.ActorId > 0 && observation.OwnerId > 0 && (!summonObservedAt.TryGetValue(observation.ActorId, out var knownAt) || observation.Timestamp >= knownAt))
         {
             // At 16,000 entries, one existing entry is evicted before a new actor is added, so the
@@ -423,7 +423,7 @@ public sealed class CombatSession : IDisposable
             summonOwners[observation.ActorId] = observation.OwnerId; summonObservedAt[observation.ActorId] = observation.Timestamp;
         }
         // A graceful Aion departure is known only by its local identity packet.
-        if (observation.Kind == CombatEventKind.Identity || observation.IsLocalPlayer == true) captureScope = null;
+        if (observation.Kind == CombatEventKind.EntityDiscovered || observation.IsLocalPlayer == true) captureScope = null;
         captureScope ??= new CapturedCombatScope(Settings, World.GetSnapshot());
         var included = captureScope.Includes(observation, summonOwners);
         // Damage can start an encounter only from a player or a player's summon. Every other kind
@@ -447,7 +447,7 @@ public sealed class CombatSession : IDisposable
                 EndHistoryPreview();
             // The remembered attack is the local player's latest targeting of a non-summon NPC.
             // Equal or later timestamps replace it.
-            if (included && observation.Kind == CombatEventKind.Targeting
+            if (included && observation.Kind == CombatEventKind.SkillCast
                 && observation.ActorId == captureScope.LocalPlayerId && captureScope.IsNpc(observation.TargetId)
                 && !summonOwners.ContainsKey(observation.TargetId)
                 && (selectedAttack is null || observation.Timestamp >= selectedAttack.Timestamp))
@@ -461,7 +461,7 @@ public sealed class CombatSession : IDisposable
                 && primaryOpponentId == 0
                 && (selectedAttack is null || selectedAttack.TargetId == observation.TargetId))
                 primaryOpponentId = observation.TargetId;
-            if (observation.Kind == CombatEventKind.Recruitment
+            if (observation.Kind == CombatEventKind.BattleStateUpdated
                 && observation.IsInCombat == false)
             {
                 FinishOnPlayerExit(observation);
@@ -559,7 +559,7 @@ public sealed class CombatSession : IDisposable
     {
         AdapterName = string.IsNullOrWhiteSpace(Settings.CaptureAdapter) ? null : Settings.CaptureAdapter,
         Profile = Settings.CaptureProfile.Contains("Global", StringComparison.OrdinalIgnoreCase)
-            ? PacketProfile.Global : PacketProfile.French
+            ? PacketProfile.Global : PacketProfile.KoreaTaiwan
     };
 
     public void ReportStatus(string message) => SetStatus(message);
@@ -686,13 +686,13 @@ public sealed class CombatSession : IDisposable
         }
         foreach (var prior in current.Events)
         {
-            if (prior.Kind is CombatEventKind.Damage or CombatEventKind.Healing)
+            if (prior.Kind is CombatEventKind.Damage or CombatEventKind.Heal)
             {
                 RecordActivity(prior.ActorId, prior.Timestamp);
                 RecordActivity(prior.TargetId, prior.Timestamp);
                 continue;
             }
-            if (prior.Kind != CombatEventKind.Recruitment || prior.IsInCombat is null || prior.Timestamp < current.StartedAt)
+            if (prior.Kind != CombatEventKind.BattleStateUpdated || prior.IsInCombat is null || prior.Timestamp < current.StartedAt)
                 continue;
             var target = prior.TargetId > 0 ? prior.TargetId : prior.ActorId;
             if (players.Contains(target) && (!states.TryGetValue(target, out var seen) || prior.Timestamp >= seen.Timestamp))
@@ -741,11 +741,11 @@ public sealed class CombatSession : IDisposable
         // above zero, means the party has not wiped.
         foreach (var prior in current.Events)
         {
-            if (prior.Kind is CombatEventKind.Damage or CombatEventKind.Healing
+            if (prior.Kind is CombatEventKind.Damage or CombatEventKind.Heal
                 && (players.Contains(ResolveOwner(prior.ActorId)) && prior.Timestamp > deaths[ResolveOwner(prior.ActorId)]
                     || players.Contains(ResolveOwner(prior.TargetId)) && prior.Timestamp > deaths[ResolveOwner(prior.TargetId)]))
                 return;
-            if (prior.Kind == CombatEventKind.Recovery && prior.CurrentHp > 0
+            if (prior.Kind == CombatEventKind.HealthUpdated && prior.CurrentHp > 0
                 && players.Contains(prior.ActorId) && prior.Timestamp > deaths[prior.ActorId])
                 return;
         }
@@ -896,11 +896,8 @@ public sealed class CombatSession : IDisposable
             var capped = familiar.MaxLevel is { } maximumLevel && progress.Level is { } levelValue && levelValue >= maximumLevel;
             var nextThreshold = progress.Level is { } observedLevel && familiar.RequiredSouls.TryGetValue(observedLevel, out var required)
                 ? required : (int?)null;
-            // Enhancement needs fresh progress with souls strictly above the threshold for the
-            // current level.
-            var enhanceable = nextThreshold is { } threshold && progress.Souls is { } souls && !progress.IsStale && souls > threshold;
             return new FamiliarTargetSnapshot(target, entity?.Name ?? familiar.Name, familiar.Id,
-                familiar.Name, progress.Level, progress.Souls, nextThreshold, capped, enhanceable);
+                familiar.Name, progress.Level, progress.Souls, nextThreshold, capped, progress.IsStale);
         }
     }
 

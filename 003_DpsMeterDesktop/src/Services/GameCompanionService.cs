@@ -49,7 +49,7 @@ public sealed partial class GameCompanionService : IDisposable
     public GameCompanionService(AppCoordinator app, ReminderSoundService? soundService = null)
     {
         this.app = app;
-        sound = soundService ?? new ReminderSoundService(onStatus: app.Session.ReportStatus);
+        sound = soundService ?? new ReminderSoundService(onError: app.Session.ReportStatus);
         NextBosses = new NextBossOverlayService(app);
         this.app.OpenRemindersHandler = Open;
         LoadWorldBossChoices();

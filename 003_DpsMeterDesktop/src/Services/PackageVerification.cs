@@ -1,3 +1,4 @@
+using System.IO;
 using System.Media;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -21,8 +22,8 @@ internal static class PackageVerification
         if (traveling.Lookup(2400800)?.TeleportNumber != 15
             || traveling.Lookup(2400854)?.TeleportNumber != 54
             || familiar.LookupByNpcCode(2600021)?.Id != 1013
-            || incomeTier.Lookup(2400140)?.Grade != BossLootGrade.Common
-            || incomeTier.Lookup(2400358)?.Grade != BossLootGrade.Rare
+            || incomeTier.Lookup(2400140)?.Grade != BossLootGrade.Green
+            || incomeTier.Lookup(2400358)?.Grade != BossLootGrade.Blue
             || incomeTier.Lookup(2600084)?.RegionId != 20)
             throw new InvalidDataException("Les nouvelles données embarquées sont incomplètes.");
 

@@ -88,11 +88,11 @@ public sealed class ReminderSoundService : IDisposable
     private static ReminderSoundCue ConfiguredCue(
         ReminderSoundChoice choice, ReminderSoundCue automatic) => choice switch
     {
-        ReminderSoundChoice.Automatic => automatic,
-        ReminderSoundChoice.Silent => ReminderSoundCue.None,
-        ReminderSoundChoice.Shugo => ReminderSoundCue.Shugo,
-        ReminderSoundChoice.Rift => ReminderSoundCue.Rift,
-        ReminderSoundChoice.WorldBoss => ReminderSoundCue.WorldBoss,
+        ReminderSoundChoice.Auto => automatic,
+        ReminderSoundChoice.None => ReminderSoundCue.None,
+        ReminderSoundChoice.Chime => ReminderSoundCue.Shugo,
+        ReminderSoundChoice.Portal => ReminderSoundCue.Rift,
+        ReminderSoundChoice.Horn => ReminderSoundCue.WorldBoss,
         _ => automatic
     };
 

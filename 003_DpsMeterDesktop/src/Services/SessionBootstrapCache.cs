@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using System.Text.Json;
 using DpsMeter.Capture;
@@ -164,16 +165,16 @@ public sealed class SessionBootstrapCache
                 if (familiar is not null && familiarProgress is not null
                     && !familiarProgress.RestoreCheckpoint(familiar))
                     return false;
-                // Each cached player is replayed as a zero-valued CombatPower event stamped with
+                // Each cached player is replayed as a zero-valued EntityDiscovered event stamped with
                 // the save time, and only the local id is flagged.
                 foreach (var player in entry.Players)
-                    world.Ingest(new CombatEvent(CombatEventKind.CombatPower, entry.SavedAt,
+                    world.Ingest(new CombatEvent(CombatEventKind.EntityDiscovered, entry.SavedAt,
                         player.Id, 0, 0, 0, player.Name, ClassName: player.ClassName,
                         IsPlayer: true,
                         IsLocalPlayer: player.Id == entry.LocalPlayerId));
                 if (entry.Group is { } group)
                     world.Ingest(new GroupRosterObserved(entry.SavedAt, group.Id,
-                        group.Kind, group.Members));
+                        group.Kind, group.Members, IsComplete: true));
                 return true;
             }
             catch (Exception error) when (CacheFailure(error))
@@ -214,7 +215,7 @@ public sealed class SessionBootstrapCache
         && players.SingleOrDefault(player => player.Id == entry.LocalPlayerId) is
         { } local && KnownClass(local.ClassName)
         && (entry.FamiliarProgress is not { } familiarProgress
-            || entry.Profile == PacketProfile.ResultsAndProgress
+            || entry.Profile == PacketProfile.Global
             && familiarProgress.IsValid()
             && familiarProgress.ActorId == entry.LocalPlayerId
             && familiarProgress.CharacterName == local.Name

@@ -54,11 +54,11 @@ public sealed class DetailViewModel : ObservableObject
         : metric == MeterMetric.Debuffs ? ClassName + " · Debuffs appliqués"
         : ClassName + " · " + (metric == MeterMetric.Hps ? "HPS " + Throughput(Player?.Hps(session.Snapshot.DurationSeconds) ?? 0)
             : (damageScope.IsBossOnly ? (showAdds ? "DPS adds " : "DPS boss ") : "DPS ") + Throughput(displayedPlayer?.Dps(session.Snapshot.DurationSeconds) ?? 0));
-    public bool HasDamageScope => metric == MeterMetric.Damage && damageScope.IsBossOnly && !IsHealingReceived && !IsDamageReceived;
+    public bool HasDamageScope => metric == MeterMetric.Dps && damageScope.IsBossOnly && !IsHealingReceived && !IsDamageReceived;
     public bool ShowAdds => showAdds;
     public bool ShowBosses => !showAdds;
-    public bool ShowDamageScopeNote => metric == MeterMetric.Damage && damageScope.IsLegacyFallback && !IsHealingReceived && !IsDamageReceived;
-    public string DamageScopeLabel => metric == MeterMetric.Damage ? damageScope.Label : "";
+    public bool ShowDamageScopeNote => metric == MeterMetric.Dps && damageScope.IsLegacyFallback && !IsHealingReceived && !IsDamageReceived;
+    public string DamageScopeLabel => metric == MeterMetric.Dps ? damageScope.Label : "";
     public string DamageScopeTooltip => "Boss : tous les boss confirmés de ce combat, y compris leurs phases. Adds : autres cibles observées. Les soins et les dégâts reçus gardent le combat entier.";
     public string HealingReceivedText => ReceivedTotal(receipts.Healing.Total);
     public string DamageReceivedText => ReceivedTotal(receipts.Damage.Total);
@@ -181,7 +181,7 @@ public sealed class DetailViewModel : ObservableObject
         // the full-encounter participant. Note that the HPS subtitle reads Player rather than this
         // value.
         displayedPlayer = Player is { } original
-            ? (metric == MeterMetric.Damage ? damageScope.ForPlayer(original, showAdds) : original)
+            ? (metric == MeterMetric.Dps ? damageScope.ForPlayer(original, showAdds) : original)
             : null;
         if (displayedPlayer is { } p)
         {
@@ -241,7 +241,7 @@ public sealed class DetailViewModel : ObservableObject
                     rows.Add(new DetailRow(EffectName(effect), MeterProjection.FormatDuration(effect.UptimeSeconds), session.Snapshot.DurationSeconds > 0 ? MeterProjection.FormatPercent(effect.UptimePercent) : "—", effect.UptimePercent / 100, PlayerColor)
                     {
                         Effect = effect,
-                        IconSkillId = session.Snapshot.Events.FirstOrDefault(e => e.Kind == CombatEventKind.Effect
+                        IconSkillId = session.Snapshot.Events.FirstOrDefault(e => e.Kind == CombatEventKind.BuffApplied
                             && e.EffectId == effect.Id && e.IsDebuff == effect.IsDebuff && e.SkillId is > 0)?.SkillId ?? 0,
                         Context = effect.Applications + " applications · " + EffectSource(effect),
                         Tooltip = EffectName(effect) + " · " + effect.Applications + " applications\nSource : " + EffectSource(effect) + "\nDurée active : " + MeterProjection.FormatDuration(effect.UptimeSeconds) + "\nPrésence : " + (session.Snapshot.DurationSeconds > 0 ? MeterProjection.FormatPercent(effect.UptimePercent) : "—") + " du combat\nCliquer pour le détail"
@@ -250,7 +250,7 @@ public sealed class DetailViewModel : ObservableObject
             }
             else
             {
-                var amountSelector = metric == MeterMetric.Hps ? (SkillSnapshot s) => s.Healing : (SkillSnapshot s) => s.Damage;
+                Func<SkillSnapshot, long> amountSelector = metric == MeterMetric.Hps ? s => s.Healing : s => s.Damage;
                 // Percentages are shares of the player's total, but bars are scaled to the largest
                 // skill so the top skill fills its bar. For example, skills of 600 and 300 out of
                 // 1,000 show 60 % and 30 %, with bars of 1.0 and 0.5.

@@ -40,7 +40,7 @@ public sealed class MainViewModel : ObservableObject
     public bool IsTakenSelected=>metric==MeterMetric.Taken;
     public bool IsBuffsSelected=>metric==MeterMetric.Buffs;
     public bool IsDebuffsSelected=>metric==MeterMetric.Debuffs;
-    public bool IsAdditional=>metric is MeterMetric.Deaths or MeterMetric.Interrupts or MeterMetric.Absorbed or MeterMetric.ActiveTime;
+    public bool IsAdditional=>metric is MeterMetric.Deaths or MeterMetric.Interrupts or MeterMetric.Absorbed or MeterMetric.Activity;
     public bool IncludeUnknown { get => includeUnknown; set { if(Set(ref includeUnknown,value))Refresh(); } }
     public string NextEventText { get => nextEventText; set => Set(ref nextEventText,value); }
     public string FilterBadge=>scope.Badge;
@@ -134,7 +134,7 @@ public sealed class MainViewModel : ObservableObject
         hasActiveCombat = ObserveActiveCombat();
         // Who appears is decided by scope.Snapshot. The settings copy forces DisplayFilter to
         // "Tous" so the user's filter is not applied again here.
-        var ranked=MeterProjection.Rank(scope.Snapshot,metric,session.Settings with{DisplayFilter="Tous"},includeUnknown,Snapshot);
+        IEnumerable<RankingRow> ranked=MeterProjection.Rank(scope.Snapshot,metric,session.Settings with{DisplayFilter="Tous"},includeUnknown,Snapshot);
         // Any other sort value keeps the order returned by Rank.
         if(sort=="Nom")ranked=ranked.OrderBy(x=>x.Player.Name);
         else if(sort=="Débit")ranked=ranked.OrderByDescending(x=>x.Rate);
@@ -213,7 +213,7 @@ public sealed class MainViewModel : ObservableObject
         var lastDamage=new Dictionary<int,DateTimeOffset>();
         // A damage event with a positive amount refreshes the last-damage time of both sides.
         foreach(var item in Snapshot.Events) if(item.Kind == CombatEventKind.Damage && item.Amount>0){Observe(item.ActorId,item.Timestamp);Observe(item.TargetId,item.Timestamp);}
-        else if(item.Kind==CombatEventKind.ZoneEnter)
+        else if(item.Kind==CombatEventKind.BattleStateUpdated)
         {
             // The flag belongs to TargetId when positive, otherwise to ActorId. Using >= lets the
             // later event in the list win a timestamp tie.

@@ -25,13 +25,13 @@ public sealed class NextBossChoice(string key, string name, BossLootGrade grade,
         _ => "Zone inconnue"
     };
     /// <summary>
-    /// Any grade other than Uncommon, Rare or Epic gets the grey fallback.
+    /// Any grade other than Green, Blue or Gold gets the grey fallback.
     /// </summary>
     public string Color => grade switch
     {
-        DpsMeter.Core.Models.BossLootGrade.Uncommon => "#51D878",
-        DpsMeter.Core.Models.BossLootGrade.Rare => "#66ADFF",
-        DpsMeter.Core.Models.BossLootGrade.Epic => "#F3CC59",
+        DpsMeter.Core.Models.BossLootGrade.Green => "#51D878",
+        DpsMeter.Core.Models.BossLootGrade.Blue => "#66ADFF",
+        DpsMeter.Core.Models.BossLootGrade.Gold => "#F3CC59",
         _ => "#A5B0BB"
     };
 

@@ -188,7 +188,7 @@ public sealed class SettingsViewModel : ObservableObject
     private string classColorsText = "";
     public IReadOnlyList<string> Profiles { get; } = new[] { "Global", "KoreaTaiwan" };
     public IReadOnlyList<string> Themes { get; } = new[] { "Obsidienne", "Bleu nuit", "Ardoise" };
-    public IReadOnlyList<ReminderSoundOption> SoundChoices { get; } = new[] { new ReminderSoundOption(ReminderSoundChoice.Automatic, "Automatique"), new ReminderSoundOption(ReminderSoundChoice.None, "Aucun"), new ReminderSoundOption(ReminderSoundChoice.Long, "Carillon"), new ReminderSoundOption(ReminderSoundChoice.Gate, "Portail"), new ReminderSoundOption(ReminderSoundChoice.Horn, "Cor") };
+    public IReadOnlyList<ReminderSoundOption> SoundChoices { get; } = new[] { new ReminderSoundOption(ReminderSoundChoice.Auto, "Automatique"), new ReminderSoundOption(ReminderSoundChoice.None, "Aucun"), new ReminderSoundOption(ReminderSoundChoice.Chime, "Carillon"), new ReminderSoundOption(ReminderSoundChoice.Portal, "Portail"), new ReminderSoundOption(ReminderSoundChoice.Horn, "Cor") };
     public IReadOnlyList<ReminderPositionChoice> ReminderPositions { get; } = new[] { new ReminderPositionChoice(ReminderPosition.BottomLeft, "Bas gauche"), new ReminderPositionChoice(ReminderPosition.BottomRight, "Bas droite"), new ReminderPositionChoice(ReminderPosition.TopLeft, "Haut gauche"), new ReminderPositionChoice(ReminderPosition.TopRight, "Haut droite"), new ReminderPositionChoice(ReminderPosition.TopCenter, "Haut au centre") };
     public ObservableCollection<BossReminderChoice> WorldBosses { get; } = [];
 
@@ -227,7 +227,7 @@ public sealed class SettingsViewModel : ObservableObject
         {
             ("WorldBoss","Boss mondiaux"), ("Shugo","Shugos"), ("Rift","Failles"), ("Other","Autres événements")
         }.Select(category => new SoundCategoryChoice(category.key, category.title,
-            Draft.ReminderSounds.GetValueOrDefault(category.key, ReminderSoundChoice.Automatic),
+            Draft.ReminderSounds.GetValueOrDefault(category.key, ReminderSoundChoice.Auto),
             choice =>
             {
                 Draft.ReminderSounds[category.key] = choice;
@@ -283,7 +283,7 @@ public sealed class SettingsViewModel : ObservableObject
         Draft.SelectedWorldBossIds = current.SelectedWorldBossIds?.ToList();
         Draft.ReminderSounds = new(current.ReminderSounds);
         foreach (var category in SoundCategories)
-            category.Synchronize(Draft.ReminderSounds.GetValueOrDefault(category.Key, ReminderSoundChoice.Automatic));
+            category.Synchronize(Draft.ReminderSounds.GetValueOrDefault(category.Key, ReminderSoundChoice.Auto));
         synchronizingBosses = true;
         try
         {
@@ -421,9 +421,9 @@ public sealed class SettingsViewModel : ObservableObject
         // Sound keys outside SoundCategories are always kept from current.
         var merged = new Dictionary<string, ReminderSoundChoice>(current.ReminderSounds);
         foreach (var category in SoundCategories)
-            if (editedSoundCategories.Contains(category.Key) || Draft.ReminderSounds.GetValueOrDefault(category.Key, ReminderSoundChoice.Automatic)
-                != originalAppearance.ReminderSounds.GetValueOrDefault(category.Key, ReminderSoundChoice.Automatic))
-                merged[category.Key] = Draft.ReminderSounds.GetValueOrDefault(category.Key, ReminderSoundChoice.Automatic);
+            if (editedSoundCategories.Contains(category.Key) || Draft.ReminderSounds.GetValueOrDefault(category.Key, ReminderSoundChoice.Auto)
+                != originalAppearance.ReminderSounds.GetValueOrDefault(category.Key, ReminderSoundChoice.Auto))
+                merged[category.Key] = Draft.ReminderSounds.GetValueOrDefault(category.Key, ReminderSoundChoice.Auto);
         return merged;
     }
 

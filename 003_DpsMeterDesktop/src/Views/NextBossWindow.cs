@@ -38,7 +38,7 @@ internal sealed class NextBossWindow : Window
     internal NextBossWindow(AppCoordinator app)
     {
         this.app = app;
-        WindowActivationPolicy.Attach(this, interactive: false);
+        WindowActivationPolicy.Attach(this, allowTextInput: false);
         Title = "Vae Meter · Prochain boss";
         Width = 280; Height = contentHeight; WindowStyle = WindowStyle.None;
         AllowsTransparency = true; Background = Brushes.Transparent; ResizeMode = ResizeMode.NoResize;

@@ -83,7 +83,7 @@ public static class UpdateInstaller
             var installRoot = Path.Combine(updatesRoot, "install-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(installRoot);
             var scriptPath = Path.Combine(installRoot, "apply-update.ps1");
-            using var scriptResource = typeof(UpdateInstaller).Assembly.GetManifestResourceStream("VaeMeter.Updates.apply-update.ps1")
+            using var scriptResource = typeof(UpdateInstaller).Assembly.GetManifestResourceStream("TelraVik.Updates.apply-update.ps1")
                 ?? throw new InvalidDataException("Le helper de mise à jour embarqué est absent.");
             using (var reader = new StreamReader(scriptResource, Encoding.UTF8))
                 File.WriteAllText(scriptPath, reader.ReadToEnd(), new UTF8Encoding(true));
