@@ -10,7 +10,7 @@ public sealed class CombatEngineTests
 {
     private static readonly DateTimeOffset T0 = new(2026, 1, 1, 20, 0, 0, TimeSpan.Zero);
 
-    private static DateTimeOffset At(double seconds) => T0.AddSeconds(seconds);
+    internal static DateTimeOffset At(double seconds) => T0.AddSeconds(seconds);
 
     private static CombatEngine Engine(params CombatEvent[] events)
     {

@@ -2,16 +2,13 @@ using DpsMeter.Core.Models;
 using DpsMeter.Core.State;
 using Xunit;
 using static DpsMeter.Core.Models.CombatEventKind;
+using static DpsMeter.Tests.CombatEngineTests;
 
 namespace DpsMeter.Tests;
 
 /// <summary>GameWorldState, FamiliarProgressState and AbyssPointFarmState: the rules their comments state.</summary>
 public sealed class GameStateTests
 {
-    private static readonly DateTimeOffset T0 = new(2026, 1, 1, 20, 0, 0, TimeSpan.Zero);
-
-    private static DateTimeOffset At(double seconds) => T0.AddSeconds(seconds);
-
     [Fact]
     public void World_keeps_newer_facts_and_a_scene_boundary_drops_all_but_the_local_player()
     {
