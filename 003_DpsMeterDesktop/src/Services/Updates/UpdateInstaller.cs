@@ -83,7 +83,7 @@ public static class UpdateInstaller
             var installRoot = Path.Combine(updatesRoot, "install-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(installRoot);
             var scriptPath = Path.Combine(installRoot, "apply-update.ps1");
-            using var scriptResource = typeof(UpdateInstaller).Assembly.GetManifestResourceStream("VaeMeter.Updates.apply-update.ps1")
+            using var scriptResource = typeof(UpdateInstaller).Assembly.GetManifestResourceStream("TelraVik.Updates.apply-update.ps1")
                 ?? throw new InvalidDataException("Le helper de mise à jour embarqué est absent.");
             using (var reader = new StreamReader(scriptResource, Encoding.UTF8))
                 File.WriteAllText(scriptPath, reader.ReadToEnd(), new UTF8Encoding(true));
@@ -195,3 +195,8 @@ public static class UpdateInstaller
     private sealed record InstallationPlan(int SchemaVersion, long Version, string InstallDirectory, string ExecutablePath, string DataRoot, string Scope,
         string StagingDirectory, int ParentProcessId, long ParentStartedAtTicks, string ParentExecutablePath, IReadOnlyList<UpdateFile> Files);
 }
+
+/// <summary>
+/// PlanSha256 is the hex hash of install-plan.json as written; the helper refuses any other plan.
+/// </summary>
+public sealed record PreparedUpdateInstallation(string PlanPath, string ScriptPath, string StatusPath, string PlanSha256);
