@@ -258,12 +258,14 @@ internal sealed class GameProtocolDecoder
     }
 
     /// <summary>
-    /// The catalogue names the skill and, for a player's skill, its class; the report id may fold a
-    /// variant into its base skill.
+    /// The catalogue may fold a variant into the skill it is reported under, which names the row;
+    /// a player's skill also tells the player's class.
     /// </summary>
     private CombatEvent Skill(CombatEventKind kind, DateTimeOffset at, int actor, int target, long amount, uint skill)
-        => new(kind, at, actor, target, amount, catalog?.ReportSkill(skill) ?? skill, SkillName: catalog?.SkillName(skill),
-            ClassName: catalog?.SkillClass(skill));
+    {
+        var reported = catalog?.ReportSkill(skill) ?? skill;
+        return new(kind, at, actor, target, amount, reported, SkillName: catalog?.SkillName(reported), ClassName: catalog?.SkillClass(skill));
+    }
 
     private static FamiliarSoulCount[] Souls(ref WireReader r)
     {
