@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -11,6 +13,60 @@ public static class GameSessionFingerprint
     [DllImport("iphlpapi.dll", SetLastError = true)]
     private static extern uint GetExtendedTcpTable(nint table, ref int size, bool order, int family, int tableClass,
         uint reserved);
+
+    // The game's client process: only its connections are the game's.
+    private const string GameProcessName = "aion.bin";
+    private const int TcpTableOwnerPidAll = 5;
+
+    /// <summary>
+    /// Null as well when the table cannot be read, as where iphlpapi is absent.
+    /// </summary>
+    public static string? Read()
+    {
+        var processes = GameProcesses();
+        try
+        {
+            return Create(ReadConnections(processes), processes);
+        }
+        catch (Exception exception) when (exception is Win32Exception or InvalidOperationException
+                                              or DllNotFoundException or EntryPointNotFoundException)
+        {
+            return null;
+        }
+    }
+
+    public static IReadOnlyList<GameTcpConnection> ReadConnections() => ReadConnections(GameProcesses());
+
+    private static IReadOnlyList<GameTcpConnection> ReadConnections(IReadOnlyDictionary<int, DateTimeOffset> processes) =>
+        processes.Count == 0
+            ? []
+            : NativeTcpTableReader.Read((nint table, ref int size) => GetExtendedTcpTable(table, ref size, false,
+                (int)AddressFamily.InterNetwork, TcpTableOwnerPidAll, 0), processes.Keys.ToHashSet());
+
+    /// <summary>
+    /// A start time the system refuses stays default: the process's connections still count, its
+    /// fingerprint does not.
+    /// </summary>
+    private static Dictionary<int, DateTimeOffset> GameProcesses()
+    {
+        var starts = new Dictionary<int, DateTimeOffset>();
+        foreach (var process in Process.GetProcessesByName(GameProcessName))
+        {
+            using (process)
+            {
+                try
+                {
+                    starts[process.Id] = process.StartTime;
+                }
+                catch (Exception exception) when (exception is Win32Exception or InvalidOperationException)
+                {
+                    starts[process.Id] = default;
+                }
+            }
+        }
+
+        return starts;
+    }
 
     public static string? Create(IReadOnlyList<GameTcpConnection> connections,
         IReadOnlyDictionary<int, DateTimeOffset> processStarts)
