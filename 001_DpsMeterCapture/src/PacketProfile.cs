@@ -122,7 +122,6 @@ public sealed class NpcapCaptureService : IDisposable
         if (!File.Exists(path))
             throw new FileNotFoundException($"Fichier de capture introuvable : {Path.GetFileName(path)}", path);
         var token = Begin(cancellationToken);
-        var pipeline = NewPipeline(options);
         await Task.Run(() =>
         {
             using var device = new CaptureFileReaderDevice(path);
@@ -135,6 +134,7 @@ public sealed class NpcapCaptureService : IDisposable
                 throw new InvalidDataException($"Fichier de capture illisible (pcap, pcapng ou cap attendu) : {Path.GetFileName(path)}", exception);
             }
             device.Filter = CaptureFilter.BuildTransport(options);
+            var pipeline = NewPipeline(options);
             GetPacketStatus read;
             while ((read = device.GetNextPacket(out var packet)) == GetPacketStatus.PacketRead)
             {
