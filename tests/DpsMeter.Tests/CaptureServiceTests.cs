@@ -2,6 +2,9 @@ using System.Buffers.Binary;
 using System.Net;
 using System.Runtime.InteropServices;
 using DpsMeter.Capture;
+using DpsMeter.Core.Engine;
+using DpsMeter.Core.Models;
+using GameServer;
 using PacketDotNet;
 using Xunit;
 
@@ -10,6 +13,43 @@ namespace DpsMeter.Tests;
 public class CaptureServiceTests
 {
     private static readonly GameTcpConnection Game = new(42, IPAddress.Parse("192.0.2.10"), 50123, IPAddress.Parse("198.51.100.7"), 7777);
+
+    [Fact]
+    public async Task ReplayOfTheStandInsCaptureReachesTheEngineWithTheScriptedTotals()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.pcap");
+        SessionEncoder.WritePcap(path, SessionEncoder.Encode(File.ReadLines(Path.Combine(AppContext.BaseDirectory, "session.txt"))));
+        List<CombatEvent> events = [];
+        List<GameMetadata> metadata = [];
+        List<string> losses = [];
+        try
+        {
+            using var service = new NpcapCaptureService(events.Add, _ => { }, losses.Add, metadata.Add);
+            await service.ReplayFileAsync(path, new CaptureOptions(ServerPort: SessionEncoder.ServerPort), default);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+
+        Assert.Empty(losses);
+        Assert.Contains(metadata, m => m is LocalCharacterObserved { ActorId: 1, Name: "Aelys" });
+        Assert.Contains(metadata, m => m is SceneChangedObserved { MapId: 20, IsConfirmedBoundary: true });
+        Assert.Equal(12300, metadata.OfType<AbyssPointsObserved>().Last().Balance);
+
+        var engine = new CombatEngine(idleTimeout: null, maximumStoredEvents: 200_000, startOnHealing: false);
+        List<CombatSnapshot> fights = [];
+        engine.CombatCompleted += fights.Add;
+        foreach (var observation in events) engine.Ingest(observation);
+        engine.Finish();
+        var fight = Assert.Single(fights);
+        Assert.Equal(("Défi : Veilleur des ronces", new DateTimeOffset(2026, 5, 1, 18, 0, 2, TimeSpan.Zero)), (fight.Title, fight.StartedAt));
+        long Damage(int id) => fight.Participants.Single(p => p.Id == id).Damage;
+        // Liriel's total holds her summon's 4000; the boss took every hit of the three players, Entité #4 and the summon.
+        Assert.Equal((387000, 145000, 116000), (Damage(1), Damage(2), Damage(3)));
+        Assert.Equal(9500, fight.Participants.Single(p => p.Id == 3).Healing);
+        Assert.Equal(624000, fight.Participants.Single(p => p.Id == 900).DamageTaken);
+    }
 
     [Fact]
     public async Task ReplayOfAMissingOrNonCaptureFileFailsWithItsMessage()
