@@ -195,3 +195,8 @@ public static class UpdateInstaller
     private sealed record InstallationPlan(int SchemaVersion, long Version, string InstallDirectory, string ExecutablePath, string DataRoot, string Scope,
         string StagingDirectory, int ParentProcessId, long ParentStartedAtTicks, string ParentExecutablePath, IReadOnlyList<UpdateFile> Files);
 }
+
+/// <summary>
+/// PlanSha256 is the hex hash of install-plan.json as written; the helper refuses any other plan.
+/// </summary>
+public sealed record PreparedUpdateInstallation(string PlanPath, string ScriptPath, string StatusPath, string PlanSha256);
