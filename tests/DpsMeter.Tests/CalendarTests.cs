@@ -1,4 +1,5 @@
 using System.Text;
+using DpsMeter.Core.Models;
 using DpsMeter.Core.Reminders;
 using Xunit;
 
@@ -48,6 +49,23 @@ public class CalendarTests
         Assert.Equal(from, upcoming[0].StartsAtUtc);
         Assert.All(upcoming, e => Assert.True(e.StartsAtUtc >= from));
         Assert.Empty(calendar.CreateUpcoming(Monday, Monday.AddDays(8), 10));
+    }
+
+    [Fact]
+    public async Task ForecastEventsAlertThroughTheSchedulerWhateverTheChosenBosses()
+    {
+        // The companion's path: forecast occurrences from 45 s ago, replaced into the scheduler,
+        // evaluated and filtered; deselecting every world boss leaves the forecast alerts.
+        var calendar = await LoadShippedAsync();
+        var scheduler = new ReminderScheduler();
+        var now = Monday.AddHours(10).AddMinutes(-5);
+        scheduler.Replace(calendar.CreateUpcoming(now.AddSeconds(-45), from: null, 1000));
+
+        var alerts = scheduler.Evaluate(now).Where(alert => ReminderPolicy.AllowsAlert(alert.Event, new AppSettings { SelectedWorldBossIds = [] })).ToArray();
+
+        var shugo = Assert.Single(alerts);
+        Assert.Equal(("shugo-festa", TimeSpan.FromMinutes(5)), (shugo.Event.SeriesId, shugo.LeadTime));
+        Assert.Equal("Shugo", ReminderPolicy.SoundCategory(shugo.Event));
     }
 
     [Theory]
