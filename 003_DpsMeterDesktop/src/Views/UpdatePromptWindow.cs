@@ -34,14 +34,14 @@ public sealed class UpdatePromptWindow : UtilityWindow
         this.coordinator = coordinator;
         ArgumentNullException.ThrowIfNull(surface);
         var isNotification = notification is not null;
-        Title = "Mise à jour · TelraVik"; Width = 320; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
+        Title = "Mise à jour · Vae Meter"; Width = 320; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
         WindowStartupLocation = WindowStartupLocation.Manual;
         MaxWidth = Math.Max(1, SystemParameters.WorkArea.Width - 32);
         MaxHeight = Math.Max(1, SystemParameters.WorkArea.Height - 32);
         ShowInTaskbar=false; Topmost=true; WindowActivationPolicy.Attach(this, false);
         AutomationProperties.SetAutomationId(this, isNotification ? "UpdateNotificationWindow" : "UpdatePromptWindow");
         var content = new StackPanel { Margin=new Thickness(14,11,14,13) };
-        content.Children.Add(new TextBlock { Text=isNotification ? "Mise à jour de TelraVik" : "Une mise à jour est disponible", FontSize=14.5, Foreground=(Brush)FindResource("Gold"), TextWrapping=TextWrapping.Wrap });
+        content.Children.Add(new TextBlock { Text=isNotification ? "Mise à jour de Vae Meter" : "Une mise à jour est disponible", FontSize=14.5, Foreground=(Brush)FindResource("Gold"), TextWrapping=TextWrapping.Wrap });
         var text = new TextBlock { Text=notification ?? "Voulez-vous la télécharger et l’installer ?", Margin=new Thickness(0,6,0,10), FontSize=11, Foreground=(Brush)FindResource("Text"), TextWrapping=TextWrapping.Wrap };
         AutomationProperties.SetAutomationId(text, "UpdatePromptMessage"); content.Children.Add(text);
         if (!isNotification && waitForCombat)
