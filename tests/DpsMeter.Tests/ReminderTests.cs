@@ -1,5 +1,6 @@
 using DpsMeter.Core.Models;
 using DpsMeter.Core.Reminders;
+using DpsMeter.Desktop.Services;
 using Xunit;
 
 namespace DpsMeter.Tests;
@@ -100,5 +101,18 @@ public sealed class ReminderTests
         Assert.True(ReminderPolicy.AllowsAlert(Shugo, none));
         Assert.True(ReminderPolicy.AllowsAlert(Boss with { Id = "field-boss:7:slot:3" }, seven));
         Assert.False(ReminderPolicy.AllowsAlert(Boss with { Id = "field-boss:8" }, seven));
+    }
+
+    [Fact]
+    public void A_batch_of_alerts_plays_one_cue_from_the_chosen_sounds()
+    {
+        // GameCompanionService.Notify hands the alerts and the chosen sounds to the sound service.
+        ReminderSoundCue Cue(Dictionary<string, ReminderSoundChoice>? chosen, params ScheduledGameEvent[] events) =>
+            ReminderSoundService.Select(events.Select(e => new ReminderAlert(e, TimeSpan.Zero, Start)), chosen);
+        var rift = Shugo with { Id = "spacetime-rift", Name = "Faille" };
+        Assert.Equal(
+            [ReminderSoundCue.ShugoAndRift, ReminderSoundCue.MixedBatch, ReminderSoundCue.WorldBoss, ReminderSoundCue.Shugo, ReminderSoundCue.None],
+            [Cue(null, Shugo, rift), Cue(null, Shugo, Boss), Cue(new() { ["Shugo"] = ReminderSoundChoice.Horn }, Shugo),
+             Cue(new() { ["Rift"] = ReminderSoundChoice.None }, Shugo, rift), Cue(new() { ["WorldBoss"] = ReminderSoundChoice.None }, Boss)]);
     }
 }
