@@ -329,6 +329,7 @@ public sealed class CombatSession : IDisposable
         captureEvents.Clear(); summonOwners.Clear(); summonObservedAt.Clear(); lastSceneBoundary = default;
         Refresh(); SetStatus("Relecture de capture : " + Path.GetFileName(path));
         work = new CancellationTokenSource();
+        var replay = work.Token;
         try
         {
             Volatile.Write(ref acceptEvents, 1);
@@ -341,8 +342,10 @@ public sealed class CombatSession : IDisposable
             Refresh();
             SetStatus("Capture relue · " + Path.GetFileName(path));
         }
-        catch (Exception exception) { SetStatus("Relecture : " + exception.Message); }
-        finally { Volatile.Write(ref acceptEvents, 0); }
+        // A replay cancelled by StopCapture leaves the status and the flag to the capture, demo or
+        // history that replaced it.
+        catch (Exception exception) { if (!replay.IsCancellationRequested) SetStatus("Relecture : " + CaptureStartupError.Describe(exception)); }
+        finally { if (!replay.IsCancellationRequested) Volatile.Write(ref acceptEvents, 0); }
     }
 
     private void DrainCaptureEvents(int maximum = 5_000)
