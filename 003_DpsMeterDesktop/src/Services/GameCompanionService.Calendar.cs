@@ -17,7 +17,7 @@ public sealed partial class GameCompanionService
                 ?? throw new InvalidDataException("Le calendrier embarqué est absent.");
             calendar = await GameEventCalendar.LoadAsync(stream);
         }
-        catch (IOException error)
+        catch (InvalidDataException error)
         {
             app.Session.ReportStatus("Calendrier indisponible : " + error.Message);
             return;

@@ -28,7 +28,7 @@ internal sealed class NextBossOverlayService : IDisposable
             travel = WorldBossTravelCatalog.LoadDefaultGlobal();
             loot = WorldBossLootCatalog.LoadDefaultGlobal();
         }
-        catch (IOException error)
+        catch (InvalidDataException error)
         {
             app.Session.ReportStatus("Catalogue des boss indisponible : " + error.Message);
         }
