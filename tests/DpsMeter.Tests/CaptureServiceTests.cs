@@ -47,7 +47,9 @@ public class CaptureServiceTests
         long Damage(int id) => fight.Participants.Single(p => p.Id == id).Damage;
         // Liriel's total holds her summon's 4000; the boss took every hit of the three players, Entité #4 and the summon.
         Assert.Equal((387000, 145000, 116000), (Damage(1), Damage(2), Damage(3)));
-        Assert.Equal(9500, fight.Participants.Single(p => p.Id == 3).Healing);
+        var liriel = fight.Participants.Single(p => p.Id == 3);
+        // The class each skill tells is the one she was discovered with.
+        Assert.Equal((9500, "Clerc"), (liriel.Healing, liriel.ClassName));
         Assert.Equal(624000, fight.Participants.Single(p => p.Id == 900).DamageTaken);
     }
 
