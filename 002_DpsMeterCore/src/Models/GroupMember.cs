@@ -11,7 +11,7 @@ namespace DpsMeter.Core.Models;
 public sealed record GroupMember(
     int ActorId,
     string? Name,
-    string? ClassName,  // e.g. "CLASS_SWORDSMAN"; empty when missing
+    string? ClassName,  // e.g. "CLASS_SWORDSMAN"; null when missing
     int Subgroup,      // 0-based; -1 when missing
     int Slot)          // 0-3 within a subgroup; -1 when missing
 {
