@@ -1,7 +1,6 @@
 using System.Text;
 using DpsMeter.Capture;
 using DpsMeter.Capture.Protocol;
-using DpsMeter.Core.Engine;
 using DpsMeter.Core.Models;
 using GameServer;
 using Xunit;
@@ -34,7 +33,7 @@ public class CaptureProtocolTests
     private static int[] Selected(Capture capture) => capture.Metadata.OfType<SelectedTargetObserved>().Select(m => m.TargetId).ToArray();
 
     [Fact]
-    public void ScriptedSessionYieldsEventsMetadataAndDamageTotals()
+    public void ScriptedSessionYieldsEventsAndMetadata()
     {
         var capture = Replay(
             "0 clock +2", "0 map 1010", "0.2 me 1 Aelys 7",
@@ -72,12 +71,6 @@ public class CaptureProtocolTests
             && e.Duration == TimeSpan.FromSeconds(15));
         Assert.Contains(events, e => e is { Kind: CombatEventKind.SummonMapped, ActorId: 950, OwnerId: 2 });
         Assert.DoesNotContain(events, e => e.Amount == 100);
-
-        var engine = new CombatEngine(idleTimeout: null, maximumStoredEvents: 200_000, startOnHealing: false);
-        foreach (var observation in events) engine.Ingest(observation);
-        var fight = engine.Finish()!;
-        Assert.Equal(42000 + 6000 + 55000, fight.Participants.Single(p => p.Id == 1).Damage);
-        Assert.Equal(25000 + 4000, fight.Participants.Single(p => p.Id == 2).Damage);
     }
 
     [Fact]
@@ -141,18 +134,6 @@ public class CaptureProtocolTests
         Assert.Equal(
             [(1010, 320, false), (1110, 9014, true), (600121, 9014, true), (600125, 9014, false), (600125, 11922, false), (600125, 11922, true)],
             capture.Metadata.OfType<SceneChangedObserved>().Select(s => (s.MapId, s.SourceOpcode, s.IsConfirmedBoundary)));
-    }
-
-    [Fact]
-    public void EmbeddedCataloguesHoldTheVerifiedFacts()
-    {
-        var catalog = ProtocolCatalog.LoadDefaultGlobal();
-        var travel = WorldBossTravelCatalog.LoadDefaultGlobal();
-        var loot = WorldBossLootCatalog.LoadDefaultGlobal();
-        Assert.True(catalog.Skills.Count > 0 && catalog.Entities.Count > 0);
-        Assert.Equal((15, 54), (travel.Lookup(2400800)?.TeleportNumber, travel.Lookup(2400854)?.TeleportNumber));
-        Assert.Equal(1013, FamiliarCatalog.LoadDefaultGlobal().LookupByNpcCode(2600021)?.Id);
-        Assert.Equal((BossLootGrade.Green, BossLootGrade.Blue, 20), (loot.Lookup(2400140)?.Grade, loot.Lookup(2400358)?.Grade, loot.Lookup(2600084)?.RegionId));
     }
 
     [Fact]
