@@ -85,4 +85,17 @@ public sealed class CombatEngineTests
         Assert.True(snapshot.HasDataLoss);
         Assert.Equal("Totaux hors limites ; valeurs plafonnées", snapshot.QualityNote);
     }
+
+    [Fact]
+    public void A_boss_back_at_full_health_marks_its_reset_when_it_first_got_there()
+    {
+        var tracker = new BossResetTracker();
+        tracker.Track(99, At(1));
+        tracker.ObserveHealth(99, At(2), 700, 1000);
+        tracker.ObserveHealth(99, At(3), 1000, 1000);
+        tracker.ObserveHealth(99, At(8), 1000, 1000);
+
+        Assert.True(tracker.TryGetResetAt(new HashSet<int> { 99 }, out var resetAt));
+        Assert.Equal(At(3), resetAt);
+    }
 }

@@ -66,8 +66,8 @@ internal sealed class BossResetTracker
         else if (current == maximum && evidence.HasDamagedHealth)
         {
             // Full health only marks a reset after damage was seen; a boss that was never hurt
-            // never ends a pull.
-            evidence.FullHealthAt = at;
+            // never ends a pull. Later full readings keep the first instant it got there.
+            evidence.FullHealthAt ??= at;
         }
         else
         {

@@ -301,7 +301,7 @@ public sealed class GameWorldState
         entities.TryGetValue(id, out var existing);
         if (entities.Count >= MaximumEntities && existing is null)
         {
-            var oldest = entities.First().Key;
+            var oldest = entityObservedAt.MinBy(pair => pair.Value).Key;
             entities.Remove(oldest);
             entityObservedAt.Remove(oldest);
         }
