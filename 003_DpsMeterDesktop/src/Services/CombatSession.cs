@@ -191,8 +191,12 @@ public sealed class CombatSession : IDisposable
             // After 5 s, everything up to first+5 s is ingested.
             var elapsed = DateTimeOffset.UtcNow - demoStart;
             var start = demo[0].Timestamp;
+            // Like LoadDemo, each event reaches the world too, for names, the local player and the group.
             while (demoIndex < demo.Count && demo[demoIndex].Timestamp - start <= elapsed)
+            {
+                World.Ingest(demo[demoIndex]);
                 engine.Ingest(demo[demoIndex++], true);
+            }
             // The snapshot is evaluated at scenario time, not wall time.
             Refresh(start + elapsed);
             if (demoIndex == demo.Count)

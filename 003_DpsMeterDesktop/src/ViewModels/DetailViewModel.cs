@@ -177,7 +177,7 @@ public sealed class DetailViewModel : ObservableObject
             showAdds = false;
         }
 
-        // Only the Damage metric uses the boss/adds projection of the player. Other metrics keep
+        // Only the Dps metric uses the boss/adds projection of the player. Other metrics keep
         // the full-encounter participant. Note that the HPS subtitle reads Player rather than this
         // value.
         displayedPlayer = Player is { } original

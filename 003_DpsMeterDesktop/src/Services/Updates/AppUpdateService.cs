@@ -232,7 +232,7 @@ public sealed class AppUpdateService : IDisposable
                         return false;
                     }
 
-                    UpdateInstaller.Launch(
+                    using var helper = UpdateInstaller.Launch(
                         update,
                         Environment.ProcessId,
                         Environment.ProcessPath,
@@ -240,6 +240,9 @@ public sealed class AppUpdateService : IDisposable
                         app.Session.Settings.DisplayFilter);
                     if (!CanRestart())
                     {
+                        // The helper would wait for this process to exit: it is stopped, so no
+                        // second helper runs beside it when the loop launches again.
+                        helper.Kill();
                         return false;
                     }
 

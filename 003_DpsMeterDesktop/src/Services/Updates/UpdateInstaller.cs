@@ -149,6 +149,8 @@ public static class UpdateInstaller
             }
             Thread.Sleep(25);
         }
+        // A helper that never answered must not apply the update after the caller was told it failed.
+        process.Kill();
         process.Dispose();
         throw new TimeoutException("Le helper ne répond pas ; le compteur reste ouvert.");
     }
