@@ -2,7 +2,7 @@ namespace DpsMeter.Capture;
 
 using DpsMeter.Core.Models;
 
-// Converts a protocol-identified Map packet into an epoch-boundary event.
+// Turns map, arrival and instance-event packets into scene changes.
 internal sealed class GameSceneTracker
 {
     private static readonly TimeSpan ConfirmationWindow = TimeSpan.FromMinutes(2);
@@ -30,7 +30,7 @@ internal sealed class GameSceneTracker
         if (currentMap == 0) { currentMap = map; candidate = physicalEntry ? new Candidate(map, at, true, true, fingerprint) : null; return Observation(at, opcode, false); }
         // Repeats of the current map clear a pending candidate, except opcodes 320 or 576 that
         // confirm a pending physical entry to this same map.
-        if (map == currentMap && !physicalEntry) { if (!(opcode is 320 or 576 && candidate is { PhysicalEntry: true, MapId: var expected } && expected == map)) candidate = null; return null; }
+        if (map == currentMap && !physicalEntry) { if (!(opcode is (int)MessageType.MapEnter or (int)MessageType.MapInfo && candidate is { PhysicalEntry: true, MapId: var expected } && expected == map)) candidate = null; return null; }
         candidate = new Candidate(map, at, physicalEntry, false, fingerprint);
         return null;
     }
@@ -57,7 +57,7 @@ internal sealed class GameSceneTracker
                 contentKey = null;
             }
         }
-        return !scene && !boundary ? null : Observation(at, 9014, boundary);
+        return !scene && !boundary ? null : Observation(at, (int)MessageType.Arrival, boundary);
     }
 
     public SceneChangedObserved? ObserveEvent(uint eventId, string key, DateTimeOffset at)
@@ -67,13 +67,13 @@ internal sealed class GameSceneTracker
         if (eventId == 0 || !Matches(owner, key)) return null;
         // Moving to the event's map is a boundary unless it stays within the dungeon family with
         // the same or no known instance.
-        if (owner != currentMap) { var b = !SameDungeonFamily(currentMap, owner) || instance is > 0 && instance != eventId; if (entry is not null) Consume(entry); currentMap = owner; instance = eventId; contentKey = key; candidate = null; return Observation(at, 11922, b); }
+        if (owner != currentMap) { var boundary = !SameDungeonFamily(currentMap, owner) || instance is > 0 && instance != eventId; if (entry is not null) Consume(entry); currentMap = owner; instance = eventId; contentKey = key; candidate = null; return Observation(at, (int)MessageType.InstanceEvent, boundary); }
         if (instance == eventId) return null;
         // Once an instance is known, a different event id replaces it only when a recent physical
         // entry to the current map is pending.
         if (instance is > 0 && (entry is not { PhysicalEntry: true } || entry.MapId != currentMap)) return null;
         var physicalFirst = instance is > 0; instance = eventId; contentKey = key; if (physicalFirst) { Consume(entry!); candidate = null; }
-        return Observation(at, 11922, physicalFirst);
+        return Observation(at, (int)MessageType.InstanceEvent, physicalFirst);
     }
 
     private bool Matches(int map, string key) => key.Length > 0 && catalog.Map(map) is { Event: { Length: > 0 } expected } && string.Equals(expected, key, StringComparison.Ordinal);

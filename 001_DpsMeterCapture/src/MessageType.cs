@@ -2,7 +2,7 @@ namespace DpsMeter.Capture;
 
 /// <summary>
 /// The 2-byte little-endian opcode that follows every frame header. The scene numbers are those
-/// GameSceneTracker already names; 401 carries the world timers NextBossProjection keeps.
+/// GameSceneTracker reports; 401 carries the world timers NextBossProjection keeps.
 /// </summary>
 public enum MessageType : ushort
 {
