@@ -140,13 +140,13 @@ internal ref struct WireReader
         Reject(); return 0;
     }
     public uint V32() => (uint)Var(32);
-    public long V64() { var v = Var(64); if (v > long.MaxValue) Reject(); return Invalid ? 0 : (long)v; }
-    public int Id() { var v = V32(); if (v > int.MaxValue) Reject(); return Invalid ? 0 : (int)v; }
+    public long V64() { var value = Var(64); if (value > long.MaxValue) Reject(); return Invalid ? 0 : (long)value; }
+    public int Id() { var value = V32(); if (value > int.MaxValue) Reject(); return Invalid ? 0 : (int)value; }
     /// <summary>
     /// Each counted element needs at least minimumBytes, so a count larger than the remaining data
     /// can fit is rejected before any allocation.
     /// </summary>
-    public int Count(int minimumBytes = 1) { var v = Id(); if (v > Remaining / minimumBytes) Reject(); return Invalid ? 0 : v; }
+    public int Count(int minimumBytes = 1) { var value = Id(); if (value > Remaining / minimumBytes) Reject(); return Invalid ? 0 : value; }
     public string Text(int maximum = 512)
     {
         var length = Count(); if (length > maximum) { Reject(); return ""; }
