@@ -47,7 +47,7 @@ internal sealed class TcpStream
         while (waiting.Count > 0)
         {
             var expected = next!.Value;
-            uint? exact = null;
+            uint? covering = null;
             var overlap = int.MaxValue;
             foreach (var item in waiting)
             {
@@ -58,15 +58,15 @@ internal sealed class TcpStream
                 // already delivered.
                 if (delta <= 0 && delta + item.Value.Bytes.Length > 0 && -delta < overlap)
                 {
-                    exact = item.Key;
+                    covering = item.Key;
                     overlap = -delta;
                 }
             }
 
-            if (exact is not null)
+            if (covering is not null)
             {
-                var item = waiting[exact.Value];
-                waiting.Remove(exact.Value);
+                var item = waiting[covering.Value];
+                waiting.Remove(covering.Value);
                 waitingBytes -= item.Bytes.Length;
                 // Drops bytes already delivered; e.g. a segment at 100 of 50 bytes with expected
                 // 120 yields its last 30 bytes.
