@@ -82,8 +82,8 @@ public sealed class GameConnectionAdmission
 
                 // A recent rejection suppresses a further refresh for 100 ms, so a burst of
                 // foreign packets costs at most one table read per key in that window.
-                if (!endpoints.Synchronize && rejected.TryGetValue(key, out var ownershipVerifiedAt) &&
-                    now < ownershipVerifiedAt)
+                if (!endpoints.Synchronize && rejected.TryGetValue(key, out var rejectedUntil) &&
+                    now < rejectedUntil)
                 {
                     return false;
                 }
