@@ -209,23 +209,23 @@ internal sealed class GameProtocolDecoder
             }
             case MessageType.FamiliarSoulNotification:
             {
-                var observation = Observation(r.Text());
-                metadata = new FamiliarSoulNotificationObserved(at, Souls(ref r), observation);
+                var observationId = ObservationId(r.Text());
+                metadata = new FamiliarSoulNotificationObserved(at, Souls(ref r), observationId);
                 return null;
             }
             case MessageType.FamiliarSoulConsumption:
             {
-                var observation = Observation(r.Text());
-                metadata = new FamiliarSoulConsumptionObserved(at, Souls(ref r), observation);
+                var observationId = ObservationId(r.Text());
+                metadata = new FamiliarSoulConsumptionObserved(at, Souls(ref r), observationId);
                 return null;
             }
             case MessageType.FamiliarLevel:
             {
                 // Actor 0 is the local character's own collection.
-                var (actor, familiar, level, observation) = (r.Id(), r.Id(), r.Id(), Observation(r.Text()));
+                var (actor, familiar, level, observationId) = (r.Id(), r.Id(), r.Id(), ObservationId(r.Text()));
                 metadata = actor > 0
-                    ? new ActorFamiliarLevelObserved(at, actor, familiar, level, observation)
-                    : new FamiliarLevelObserved(at, familiar, level, observation);
+                    ? new ActorFamiliarLevelObserved(at, actor, familiar, level, observationId)
+                    : new FamiliarLevelObserved(at, familiar, level, observationId);
                 return null;
             }
             case MessageType.NpcTemplate:
@@ -274,7 +274,7 @@ internal sealed class GameProtocolDecoder
         return souls;
     }
 
-    private static string? Observation(string id) => id.Length > 0 ? id : null;
+    private static string? ObservationId(string id) => id.Length > 0 ? id : null;
 
     /// <summary>
     /// A duration in milliseconds; 0 means none, and one past TimeSpan's range rejects the frame.
