@@ -1,19 +1,14 @@
 namespace DpsMeter.Core.Models;
 
 /// <summary>
-/// One party member from the MemberList, normalised to the format
-/// LiveAttribution work uses. The plugin emits per-member player info with
-/// nested ROOT_BASIC and STAT subtrees; this drops those subtrees (consumers
-/// don't use HP/MP) and merges the per-member array shape into the
-/// name→class lookup the C# side already builds. Player-name match is
-/// case-insensitive at the consumer side, matching the party UI's display.
+/// One member of a party or raid roster: actor id, name, class and place in the group.
 /// </summary>
 public sealed record GroupMember(
     int ActorId,
     string? Name,
-    string? ClassName,  // e.g. "CLASS_SWORDSMAN"; null when missing
-    int Subgroup,      // 0-based; -1 when missing
-    int Slot)          // 0-3 within a subgroup; -1 when missing
+    string? ClassName,  // null when missing
+    int Subgroup,      // 0-based
+    int Slot)          // 1-based within a subgroup
 {
     /// <summary>Entity id as observed in a roster packet; the same as <see cref="ActorId"/>.</summary>
     public int EntityId => ActorId;
