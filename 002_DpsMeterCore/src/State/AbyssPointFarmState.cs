@@ -278,8 +278,7 @@ public sealed class AbyssPointFarmState
     {
         if (!InAbyss || startedAt is not null) return;
         // The clock never starts before the latest map arrival.
-        var startAt = at < mapAt ? mapAt : at;
-        startedAt = startAt;
+        startedAt = at < mapAt ? mapAt : at;
     }
 
     private void BeginScene(DateTimeOffset at)
