@@ -333,7 +333,7 @@ public sealed class CombatEngine
                 .ToArray();
             var recentOwners = owners
                 .Where(pair => ownerObservedAt.TryGetValue(pair.Key, out var observed) && observed >= at)
-                .Select(pair => (pair.Key, pair.Value, ownerObservedAt[pair.Key]))
+                .Select(pair => (pair.Key, pair.Value, ObservedAt: ownerObservedAt[pair.Key]))
                 .ToArray();
             entities.Clear();
             foreach (var pair in recentEntities)
@@ -343,7 +343,7 @@ public sealed class CombatEngine
             foreach (var owner in recentOwners)
             {
                 owners[owner.Key] = owner.Value;
-                ownerObservedAt[owner.Key] = owner.Item3;
+                ownerObservedAt[owner.Key] = owner.ObservedAt;
             }
             preCombatEvents.Clear();
             pendingEvents.Clear();
