@@ -80,7 +80,7 @@ internal sealed class EffectAccumulator
         // 5 s is counted.
         var last = _open.Values.Max(effect => effect.ExpiresAt);
         var end = last < to ? last : to;
-        return end > from ? (decimal)(end - from).Ticks : 0;
+        return end > from ? (end - from).Ticks : 0;
     }
 
     private readonly record struct OpenEffect(int Source, DateTimeOffset ExpiresAt);
