@@ -31,7 +31,7 @@ public static class DemoScenario
         events.Add(new(CombatEventKind.CombatStarted, start, 0, 0, 0, 0, TargetName: "Général Tiamat"));
         for (var p = 0; p < names.Length; p++)
         {
-            var endTotal = totals[p];
+            var remaining = totals[p];
             for (var hit = 0; hit < 64; hit++)
             {
                 // Hits are 0.49 s apart and offset by 0.08 s per player, so the 64 hits span about
@@ -42,16 +42,16 @@ public static class DemoScenario
                 // third skill is 202.
                 var skillId = (uint)((p + 1) * 100 + skillIndex);
                 // Every third hit of the skill at index 2 is a damage-over-time tick and gets no
-                // SkillUse event of its own.
+                // SkillCast event of its own.
                 var isDot = skillIndex == 2 && hit % 3 == 0;
                 // The last hit takes whatever is left, so each player's damage sums exactly to
                 // totals[p] despite integer division; e.g. 2,140,000 / 64 = 33,437, so 63 hits
                 // leave 33,469 for hit 63.
-                var destroyedHp = hit == 63 ? endTotal : totals[p] / 64;
-                endTotal -= destroyedHp;
+                var hitDamage = hit == 63 ? remaining : totals[p] / 64;
+                remaining -= hitDamage;
                 if (!isDot) events.Add(new(CombatEventKind.SkillCast, t, p + 1, 99, 0, skillId, SkillName: skills[p][skillIndex]));
                 // Every ninth hit lands on the guard (id 100) instead of the boss (id 99).
-                events.Add(new(CombatEventKind.Damage, t.AddMilliseconds(20), p + 1, hit % 9 == 0 ? 100 : 99, destroyedHp, skillId, SkillName: skills[p][skillIndex],
+                events.Add(new(CombatEventKind.Damage, t.AddMilliseconds(20), p + 1, hit % 9 == 0 ? 100 : 99, hitDamage, skillId, SkillName: skills[p][skillIndex],
                     IsCritical: hit % 4 == 0, IsPerfectHit: p == 2 ? hit % 3 == 0 : null, IsBackAttack: hit % 7 == 0, IsPeriodic: isDot, EventId: $"demo-{p}-{hit}"));
             }
             events.Add(new(CombatEventKind.BuffApplied, start.AddSeconds(p * 0.3), 6, p + 1, 0, 0, SkillName: "Bénédiction de lumière", Duration: TimeSpan.FromSeconds(12), EffectId: 501));
