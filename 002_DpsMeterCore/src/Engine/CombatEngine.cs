@@ -630,7 +630,7 @@ public sealed class CombatEngine
             observation.Timestamp - lastEventAt < idleTimeout)
             return false;
 
-        if (!canStartEncounter && (!entities.TryGetValue(observation.TargetId, out var local) || local.IsPlayer != true))
+        if (!canStartEncounter && (!entities.TryGetValue(observation.TargetId, out var target) || target.IsPlayer != true))
             return false;
 
         var nextBossId = canStartEncounter ? observation.TargetId : observation.ActorId;

@@ -73,17 +73,17 @@ public sealed class GameWorldState
                 case PartySummaryObserved summary:
                     ApplyPartySummary(summary);
                     return;
-                case EntityFocusObserved partyFocus:
-                    if (partyFocus.ActorId <= 0 || partyFocus.TargetId < 0) return;
-                    if (partyFocus.Timestamp < sceneObservedAt) return;
+                case EntityFocusObserved entityFocus:
+                    if (entityFocus.ActorId <= 0 || entityFocus.TargetId < 0) return;
+                    if (entityFocus.Timestamp < sceneObservedAt) return;
                     // Equal timestamps replace the entry; only a strictly newer existing entry
                     // wins. The same rule applies to timers below.
-                    if (focus.TryGetValue(partyFocus.ActorId, out var current) && current.Timestamp > partyFocus.Timestamp) return;
+                    if (focus.TryGetValue(entityFocus.ActorId, out var current) && current.Timestamp > entityFocus.Timestamp) return;
                     // Past the cap, the entry with the earliest timestamp is evicted to make room
                     // for a new actor.
-                    if (focus.Count >= MaximumFocus && !focus.ContainsKey(partyFocus.ActorId))
+                    if (focus.Count >= MaximumFocus && !focus.ContainsKey(entityFocus.ActorId))
                         focus.Remove(focus.MinBy(pair => pair.Value.Timestamp).Key);
-                    focus[partyFocus.ActorId] = partyFocus;
+                    focus[entityFocus.ActorId] = entityFocus;
                     return;
                 case WorldTimerObserved timer:
                     if (string.IsNullOrWhiteSpace(timer.EventId)) return;
