@@ -6,7 +6,7 @@ using DpsMeter.Core.Models;
 namespace DpsMeter.Core.State;
 
 /// <summary>
-/// Immutable snapshot of a remote group/party observed from a partying payload.
+/// Immutable snapshot of a party or raid observed from its roster or party summary.
 /// </summary>
 public sealed record ObservedGroup(
     long Id,
