@@ -79,7 +79,7 @@ public sealed class ClassGlyph : FrameworkElement
         dc.DrawGeometry(new SolidColorBrush(System.Windows.Media.Color.FromArgb(60, accent.R, accent.G, accent.B)), new Pen(new SolidColorBrush(accent), .9), Geometry.Parse("M12,1 L22,12 12,23 2,12Z"));
 
         // Names without artwork, including the default Inconnu, reach the final pattern.
-        var className = ClassName switch
+        var path = ClassName switch
         {
             "Templier" => "M6,5 L18,5 17,14 12,20 7,14Z M12,7 L12,16 M9,11 L15,11",
             "Assassin" => "M6,18 L17,4 17,10 9,19Z M18,18 L7,4 7,10 15,19Z",
@@ -89,7 +89,7 @@ public sealed class ClassGlyph : FrameworkElement
             "Sorcier" or "Spiritualiste" => "M12,3 L15,9 21,12 15,15 12,21 9,15 3,12 9,9Z M7,6 L17,18 M17,6 L7,18",
             _ => "M7,19 L16,4 18,4 18,7 10,20Z M5,15 L13,20 M7,19 L5,22"
         };
-        dc.DrawGeometry(new SolidColorBrush(System.Windows.Media.Color.FromArgb(130, 242, 236, 219)), new Pen(new SolidColorBrush(System.Windows.Media.Colors.Ivory), .9), Geometry.Parse(className));
+        dc.DrawGeometry(new SolidColorBrush(System.Windows.Media.Color.FromArgb(130, 242, 236, 219)), new Pen(new SolidColorBrush(System.Windows.Media.Colors.Ivory), .9), Geometry.Parse(path));
         // One Pop for each of the two pushed transforms; they must stay paired.
         dc.Pop();
         dc.Pop();

@@ -73,8 +73,8 @@ public static class ScopeProjection
                 break;
 
             case "Raid":
-                selected = group is { Kind: GroupKind.Raid } self_raid
-                    ? self_raid.Members.Select(m => m.ActorId)
+                selected = group is { Kind: GroupKind.Raid } raid
+                    ? raid.Members.Select(m => m.ActorId)
                     : [];
                 badge = "RAID";
                 description = "Membres du raid observés dans les paquets du jeu.";

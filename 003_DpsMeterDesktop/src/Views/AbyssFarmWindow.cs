@@ -84,13 +84,13 @@ internal sealed class AbyssFarmWindow : Window
         Grid.SetRow(hero, 2);
         layout.Children.Add(hero);
 
-        DockPanel product = new() { Height = 20, LastChildFill = true };
+        DockPanel details = new() { Height = 20, LastChildFill = true };
         DockPanel.SetDock(balance, Dock.Right);
         balance.Margin = new Thickness(8, 0, 0, 0);
-        product.Children.Add(balance);
-        product.Children.Add(elapsed);
-        Grid.SetRow(product, 3);
-        layout.Children.Add(product);
+        details.Children.Add(balance);
+        details.Children.Add(elapsed);
+        Grid.SetRow(details, 3);
+        layout.Children.Add(details);
 
         status.Height = 20; status.Margin = new Thickness(0, 0, 12, 0);
         Grid.SetRow(status, 4);

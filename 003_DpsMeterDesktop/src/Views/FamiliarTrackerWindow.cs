@@ -55,7 +55,7 @@ internal sealed class FamiliarTrackerWindow : Window
         panel.Children.Add(status);
         surface.Child = panel;
         Content = surface;
-        Point p = DefaultPosition(app, new Size(Width, Height)); Left = p.X; Top = p.Y;
+        Point position = DefaultPosition(app, new Size(Width, Height)); Left = position.X; Top = position.Y;
         ApplyAppearance(app.SettingsForWindow("Familiars"));
         if (placementPreview)
         {

@@ -105,7 +105,7 @@ internal sealed class NextBossWindow : Window
         panel.Children.Add(others);
         surface.Child = panel;
         Content = surface;
-        Point p = DefaultPosition(app, new Size(Width, Height)); Left = p.X; Top = p.Y;
+        Point position = DefaultPosition(app, new Size(Width, Height)); Left = position.X; Top = position.Y;
         // The constructor call runs before the window has a handle. Repeating it on Loaded lets
         // the size be kept inside the screen.
         Loaded += (_, _) => ApplyAppearance(app.SettingsForWindow("NextBoss"));
@@ -116,7 +116,7 @@ internal sealed class NextBossWindow : Window
     {
         // With several bosses each row shows the countdown and the footer countdown is hidden.
         // With one boss only the footer shows it.
-        bool showRowCountdowns = snapshot.Bosses.Count > 1; double list = 0;
+        bool showRowCountdowns = snapshot.Bosses.Count > 1; double listHeight = 0;
         for (int i = 0; i < rows.Length; i++)
         {
             // Bosses beyond the three rows are skipped here. ElementAtOrDefault yields null past
@@ -127,7 +127,7 @@ internal sealed class NextBossWindow : Window
             // A row without travel text drops to the name line alone, so no blank gap is left
             // where the route would be.
             rows[i].Height = travel ? 34 : 18;
-            if (row is not null) list += rows[i].Height;
+            if (row is not null) listHeight += rows[i].Height;
             names[i].Text = row?.Name ?? ""; names[i].ToolTip = row?.Name;
             rowCountdowns[i].Text = row is null ? "" : snapshot.CountdownText;
             rowCountdowns[i].Visibility = row is not null && showRowCountdowns ? Visibility.Visible : Visibility.Collapsed;
@@ -147,7 +147,7 @@ internal sealed class NextBossWindow : Window
         // Height in unscaled units. The fixed 73 is the header (22), the rule with its margins
         // (7), the timing line with its margin (26), the vertical padding (16) and the border (2).
         // Example: two bosses, one with a travel line, plus others: 73 + 34 + 18 + 14 = 139.
-        contentHeight = 73 + (snapshot.Bosses.Count == 0 ? empty.Height : list) +
+        contentHeight = 73 + (snapshot.Bosses.Count == 0 ? empty.Height : listHeight) +
             (snapshot.OtherBossCount > 0 ? 14 : 0);
         ApplySize();
     }
@@ -187,8 +187,8 @@ internal sealed class NextBossWindow : Window
 
     internal void ConstrainToWorkArea(Rect area)
     {
-        Point p = OverlayWindowPlacement.Resolve(area, new Size(Width, Height), Left, Top);
-        Left = p.X; Top = p.Y;
+        Point position = OverlayWindowPlacement.Resolve(area, new Size(Width, Height), Left, Top);
+        Left = position.X; Top = position.Y;
     }
 
     /// <summary>
@@ -203,9 +203,9 @@ internal sealed class NextBossWindow : Window
     {
         // Screen reports device pixels. They are converted to WPF units, or left as they are when
         // no presentation source exists yet.
-        System.Drawing.Rectangle r = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(window).Handle).WorkingArea;
-        Matrix m = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
-        return new Rect(m.Transform(new Point(r.Left, r.Top)), m.Transform(new Point(r.Right, r.Bottom)));
+        System.Drawing.Rectangle pixels = System.Windows.Forms.Screen.FromHandle(new WindowInteropHelper(window).Handle).WorkingArea;
+        Matrix fromDevice = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
+        return new Rect(fromDevice.Transform(new Point(pixels.Left, pixels.Top)), fromDevice.Transform(new Point(pixels.Right, pixels.Bottom)));
     }
 
     private void MoveWindow(object sender, MouseButtonEventArgs args)
@@ -227,9 +227,9 @@ internal sealed class NextBossWindow : Window
 
     private static TextBlock Text(string id, double size, string color)
     {
-        TextBlock t = new() { FontSize = size, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
-        t.SetResourceReference(TextBlock.ForegroundProperty, color);
-        AutomationProperties.SetAutomationId(t, id);
-        return t;
+        TextBlock text = new() { FontSize = size, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+        text.SetResourceReference(TextBlock.ForegroundProperty, color);
+        AutomationProperties.SetAutomationId(text, id);
+        return text;
     }
 }

@@ -72,7 +72,7 @@ public sealed class UpdatePromptWindow : UtilityWindow
         if (closed || positioning) return;
         positioning = true;
         // A saved "Update" position overrides the default corner.
-        try { var work=SystemParameters.WorkArea;MaxWidth=Math.Max(1,work.Width-32);MaxHeight=Math.Max(1,work.Height-32);Width=Math.Min(320,MaxWidth); var size=new Size(Math.Min(ActualWidth,MaxWidth),Math.Min(ActualHeight,MaxHeight)); var preferences=coordinator?.Session.Settings.WindowPreferences.GetValueOrDefault("Update"); var preferred=preferences is { Left: { } l,Top: { } t}?OverlayWindowPlacement.Resolve(OverlayWindowPlacement.Desktop,size,l,t):ResolveBottomRight(work,size); Left=preferred.X;Top=preferred.Y; }
+        try { var work=SystemParameters.WorkArea;MaxWidth=Math.Max(1,work.Width-32);MaxHeight=Math.Max(1,work.Height-32);Width=Math.Min(320,MaxWidth); var size=new Size(Math.Min(ActualWidth,MaxWidth),Math.Min(ActualHeight,MaxHeight)); var preferences=coordinator?.Session.Settings.WindowPreferences.GetValueOrDefault("Update"); var preferred=preferences is { Left: { } left,Top: { } top}?OverlayWindowPlacement.Resolve(OverlayWindowPlacement.Desktop,size,left,top):ResolveBottomRight(work,size); Left=preferred.X;Top=preferred.Y; }
         finally { positioning = false; }
     }
     internal void RefreshPlacement() => PlaceBottomRight();
