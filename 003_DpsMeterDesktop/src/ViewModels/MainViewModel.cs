@@ -217,7 +217,7 @@ public sealed class MainViewModel : ObservableObject
         {
             // The flag belongs to TargetId when positive, otherwise to ActorId. Using >= lets the
             // later event in the list win a timestamp tie.
-            if(item.IsInCombat is not null){int targetId=item.TargetId>0?item.TargetId:item.ActorId;if(ids.Contains(targetId)&&(!states.TryGetValue(targetId,out var old)||item.Timestamp>=old.Timestamp))states[targetId]=item;}
+            if(item.IsInCombat is not null){int entityId=item.TargetId>0?item.TargetId:item.ActorId;if(ids.Contains(entityId)&&(!states.TryGetValue(entityId,out var old)||item.Timestamp>=old.Timestamp))states[entityId]=item;}
         }
         // A player with a combat flag is active if the latest flag says in combat, or if they
         // dealt or took damage after it. A player without a flag is active if they have any damage
