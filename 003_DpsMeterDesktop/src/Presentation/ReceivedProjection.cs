@@ -123,11 +123,11 @@ public static class ReceivedProjection
                           participant?.Name ?? observedNames.GetValueOrDefault(entry.Key) ?? (entry.Key <= 0 ? "Source non identifiée" : $"Entité #{entry.Key}");
                     var className = known?.ClassName ?? participant?.ClassName ?? observedClasses.GetValueOrDefault(entry.Key) ?? "Inconnu";
                     // Sums above long.MaxValue are clamped instead of overflowing the cast.
-                    var amount = (long)Math.Min((decimal)long.MaxValue, entry.Value.Amount);
+                    var amount = (long)Math.Min(long.MaxValue, entry.Value.Amount);
                     return new ReceivedSource(
                         entry.Key, name, className, amount,
                         entry.Value.Hits is { } hits ? (int)Math.Min(int.MaxValue, hits) : null,
-                        CombatRate.PerSecond((double)amount, snapshot.DurationSeconds),
+                        CombatRate.PerSecond(amount, snapshot.DurationSeconds),
                         total > 0 ? Math.Clamp((double)amount / total, 0, 1) : 0,
                         entry.Key > 0) { IsSourceUnknown = entry.Key == 0 };
                 })
@@ -138,9 +138,9 @@ public static class ReceivedProjection
             // Any shortfall against the reported total is added after sorting, so it is always the
             // last row. Here total exceeds a non-negative sum, so the share divisor is above zero.
             // For example, 1200 against 950.5 gives 249, since the fraction is truncated.
-            if ((decimal)total > observedTotal)
+            if (total > observedTotal)
             {
-                var unavailable = (long)((decimal)total - observedTotal);
+                var unavailable = (long)(total - observedTotal);
                 sources.Add(new ReceivedSource(
                     0, "Provenance non disponible", "Inconnu", unavailable, null,
                     CombatRate.PerSecond(unavailable, snapshot.DurationSeconds), unavailable / (double)total,
