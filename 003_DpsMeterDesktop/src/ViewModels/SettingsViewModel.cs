@@ -368,7 +368,7 @@ public sealed class SettingsViewModel : ObservableObject
         // Appearance fields are copied straight from the Draft. Boss ids, sounds, window
         // preferences and notifications take the Draft value only when it differs from the
         // snapshot or was explicitly edited. Otherwise the value from current is kept.
-        var settings = MergeAppearance(current, Validate()) with
+        return MergeAppearance(current, Validate()) with
         {
             SelectedWorldBossIds = bossSelectionEdited || !SameBossSelection(Draft.SelectedWorldBossIds, originalAppearance.SelectedWorldBossIds)
                 ? Draft.SelectedWorldBossIds?.ToList()
@@ -379,7 +379,6 @@ public sealed class SettingsViewModel : ObservableObject
                 ? Draft.ReminderNotifications : current.ReminderNotifications,
             ReminderSound = Draft.ReminderSound != originalAppearance.ReminderSound ? Draft.ReminderSound : current.ReminderSound
         };
-        return settings;
     }
 
     /// <summary>
