@@ -11,7 +11,7 @@ public static class MeterProjection
     /// <summary>Derives the customary default class palette from class definitions.</summary>
     public static readonly IReadOnlyDictionary<string, string> DefaultColors = CreateDefaultColors();
 
-    /// <summary>Selects the boss that should drive the former HP semantics of the overlay.</summary>
+    /// <summary>Selects the main boss, whose HP the overlay shows.</summary>
     public static TargetSnapshot? SelectMainBoss(CombatSnapshot snapshot)
     {
         var title = snapshot.Title?.Trim() ?? "";
@@ -54,7 +54,7 @@ public static class MeterProjection
         return candidates.OrderByDescending(candidate => candidate.Damage).ThenBy(candidate => candidate.Target.Id).FirstOrDefault()?.Target;
     }
 
-    /// <summary>Computes the overlay's group-relative boss HP proportion.</summary>
+    /// <summary>Computes a player's damage as a share of the boss's max HP.</summary>
     public static BossHealthContribution? ContributionToBoss(ParticipantSnapshot player, TargetSnapshot? boss)
     {
         if (boss is not { IsBoss: true, MaxHp: > 0 })

@@ -148,7 +148,7 @@ public sealed class MainViewModel : ObservableObject
         // actualRows.
         UpdateDisplayedBossPeaks(rankingSnapshot);
         var rows=actualRows.Select(row=>row with{FocusedBy=FocusedBy(row.Player.Id),Ratio=IsCompactDps?DpsPeakRatio(row.Player):row.Ratio});
-        // Mutation stable : préserver les vues PlayerRow existantes et notifier leurs propriétés affichées.
+        // Mutation stable : garder les lignes existantes et ne remplacer que celles qui changent.
         CollectionProjection.Synchronize(Rows,rows,static row=>row.Player.Id);
         // Notifications come last so that bindings read fully updated state. ShowBossHealth,
         // notified below, depends on the synchronized Rows.
