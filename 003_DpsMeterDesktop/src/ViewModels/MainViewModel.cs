@@ -148,7 +148,7 @@ public sealed class MainViewModel : ObservableObject
         // actualRows.
         UpdateDisplayedBossPeaks(rankingSnapshot);
         var rows=actualRows.Select(row=>row with{FocusedBy=FocusedBy(row.Player.Id),Ratio=IsCompactDps?DpsPeakRatio(row.Player):row.Ratio});
-        // Mutation stable : préserver les vues PlayerRow existantes et notifier leurs propriétés affichées.
+        // Mutation stable : garder les lignes existantes et ne remplacer que celles qui changent.
         CollectionProjection.Synchronize(Rows,rows,static row=>row.Player.Id);
         // Notifications come last so that bindings read fully updated state. ShowBossHealth,
         // notified below, depends on the synchronized Rows.
@@ -217,7 +217,7 @@ public sealed class MainViewModel : ObservableObject
         {
             // The flag belongs to TargetId when positive, otherwise to ActorId. Using >= lets the
             // later event in the list win a timestamp tie.
-            if(item.IsInCombat is not null){int targetId=item.TargetId>0?item.TargetId:item.ActorId;if(ids.Contains(targetId)&&(!states.TryGetValue(targetId,out var old)||item.Timestamp>=old.Timestamp))states[targetId]=item;}
+            if(item.IsInCombat is not null){int entityId=item.TargetId>0?item.TargetId:item.ActorId;if(ids.Contains(entityId)&&(!states.TryGetValue(entityId,out var old)||item.Timestamp>=old.Timestamp))states[entityId]=item;}
         }
         // A player with a combat flag is active if the latest flag says in combat, or if they
         // dealt or took damage after it. A player without a flag is active if they have any damage
