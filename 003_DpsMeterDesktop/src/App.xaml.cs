@@ -67,7 +67,7 @@ public partial class App:Application
     var previewRow=coordinator.Main.Model.Rows.FirstOrDefault();if(previewRow is not null)coordinator.OpenPlayer(previewRow.Player.Id,coordinator.Main.Model.Metric);}
    else if(ShouldStartLiveCapture(e.Args))
    {
-    UpdateCompletionNotice.ShowIfPending(dataRoot,2026102901L,UpdateBuild.DisplayVersion,message=>UpdatePromptWindow.Notify(coordinator,message));
+    UpdateCompletionNotice.ShowIfPending(dataRoot,UpdateBuild.Current,UpdateBuild.DisplayVersion,message=>UpdatePromptWindow.Notify(coordinator,message));
     npcapState=NpcapInstaller.GetInstallationState();
     // Subscribed before capture starts, so a missing driver reported later by the session still
     // surfaces the setup action.

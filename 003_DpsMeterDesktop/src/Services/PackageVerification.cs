@@ -61,7 +61,7 @@ internal static class PackageVerification
                 await File.WriteAllTextAsync(verification, JsonSerializer.Serialize(
                     new
                     {
-                        Build = 2026102901L,
+                        Build = Updates.UpdateBuild.Current,
                         Skills = catalog.Skills.Count,
                         Entities = catalog.Entities.Count,
                         Familiars = familiar.Definitions.Count,
