@@ -63,7 +63,7 @@ public partial class App:Application
    var replay=Value(e.Args,"--replay");var combat=Value(e.Args,"--combat");
    // Opens the first listed player's details. If the replay produced no rows, nothing opens.
    if(replay is not null){await coordinator.Session.ReplayCaptureAsync(replay);var previewRow=coordinator.Main.Model.Rows.FirstOrDefault();if(previewRow is not null)coordinator.OpenPlayer(previewRow.Player.Id,coordinator.Main.Model.Metric);}
-   else if(combat is not null){var fromFile=coordinator.Session;var loaded=await repository.ImportCombatAsync(combat);fromFile.LoadSnapshot(loaded);
+   else if(combat is not null){var loaded=await repository.ImportCombatAsync(combat);coordinator.Session.LoadSnapshot(loaded);
     var previewRow=coordinator.Main.Model.Rows.FirstOrDefault();if(previewRow is not null)coordinator.OpenPlayer(previewRow.Player.Id,coordinator.Main.Model.Metric);}
    else if(ShouldStartLiveCapture(e.Args))
    {

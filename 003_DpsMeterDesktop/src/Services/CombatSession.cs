@@ -536,10 +536,9 @@ public sealed class CombatSession : IDisposable
         // The && terms bind before the ||, so this is true when a fight is already active, or when
         // a known boss that no participant has yet targeted is hit by a player source, or when an
         // engaged attack was selected at or after the engine's last event.
-        var startsFight = current.IsActive || usesKnownBoss && canStartEncounter
+        return current.IsActive || usesKnownBoss && canStartEncounter
             && !current.Participants.Any(player => player.Targets.Any(target => target.Id == observation.TargetId))
             || alreadyEngaged && selectedAttack!.Timestamp >= current.LastEventAt;
-        return startsFight;
     }
 
     private void DispatchCaptureUpdate(Action update)
@@ -674,8 +673,7 @@ public sealed class CombatSession : IDisposable
     {
         // An engaged boss fight is not ended by a player leaving combat.
         if (engine.HasEngagedBoss) return;
-        var identities = World.GetSnapshot();
-        var players = ResolveCapturePlayers(identities);
+        var players = ResolveCapturePlayers(World.GetSnapshot());
         // A positive TargetId names the exiting player; otherwise ActorId does.
         var exitingPlayer = observation.TargetId > 0 ? observation.TargetId : observation.ActorId;
         if (!players.Contains(exitingPlayer))
