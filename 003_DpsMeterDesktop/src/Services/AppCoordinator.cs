@@ -123,13 +123,13 @@ public sealed partial class AppCoordinator : IDisposable
             SystemParameters.VirtualScreenTop,
             SystemParameters.VirtualScreenHeight - 60);
         Main.Show();
-        var self = Session.Snapshot.Participants.FirstOrDefault();
+        var first = Session.Snapshot.Participants.FirstOrDefault();
         // The detail window opens only when there is a first participant to select, and never in
         // Collapsed mode.
-        if (self is not null)
+        if (first is not null)
         {
             Detail.Model.SelectPlayer(
-                self.Id,
+                first.Id,
                 Presentation.MeterMetric.Dps);
             if (Session.Settings.Mode != DisplayMode.Mini)
                 Detail.Show();

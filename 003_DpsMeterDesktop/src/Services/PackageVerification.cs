@@ -16,15 +16,15 @@ internal static class PackageVerification
         var catalog = ProtocolCatalog.LoadDefaultGlobal();
         var familiar = FamiliarCatalog.LoadDefaultGlobal();
         var traveling = WorldBossTravelCatalog.LoadDefaultGlobal();
-        var incomeTier = WorldBossLootCatalog.LoadDefaultGlobal();
+        var loot = WorldBossLootCatalog.LoadDefaultGlobal();
         // Known entries are spot-checked in every loaded catalog. Any mismatch or failed lookup
         // (null) throws before a report exists, so a report file means every check passed.
         if (traveling.Lookup(2400800)?.TeleportNumber != 15
             || traveling.Lookup(2400854)?.TeleportNumber != 54
             || familiar.LookupByNpcCode(2600021)?.Id != 1013
-            || incomeTier.Lookup(2400140)?.Grade != BossLootGrade.Green
-            || incomeTier.Lookup(2400358)?.Grade != BossLootGrade.Blue
-            || incomeTier.Lookup(2600084)?.RegionId != 20)
+            || loot.Lookup(2400140)?.Grade != BossLootGrade.Green
+            || loot.Lookup(2400358)?.Grade != BossLootGrade.Blue
+            || loot.Lookup(2600084)?.RegionId != 20)
             throw new InvalidDataException("Les nouvelles données embarquées sont incomplètes.");
 
         var assembly = typeof(PackageVerification).Assembly;
