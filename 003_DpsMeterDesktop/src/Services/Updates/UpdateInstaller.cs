@@ -70,7 +70,7 @@ public static class UpdateInstaller
                 if (source.Equals(destination, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("La source et la destination de mise à jour sont identiques.");
                 VerifyFile(source, file);
-                if (File.Exists(destination) && ((File.GetAttributes(destination)) & FileAttributes.ReadOnly) != 0)
+                if (File.Exists(destination) && (File.GetAttributes(destination) & FileAttributes.ReadOnly) != 0)
                     throw new UnauthorizedAccessException("L'installation est en lecture seule ; le compteur reste ouvert.");
                 // Checks that every destination folder is writable before anything is written, so
                 // a failure leaves the meter running unchanged.
