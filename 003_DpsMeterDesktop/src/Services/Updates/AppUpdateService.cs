@@ -222,7 +222,7 @@ public sealed class AppUpdateService : IDisposable
 
             if (ready)
             {
-                // The user may interact after the old-ready snapshot but before the
+                // The user may interact after the ready sample but before the
                 // helper starts. Check once more on the UI thread; if a modal or
                 // analysis window opened, continue waiting instead of replacing automatically.
                 bool launched = await dispatcher.InvokeAsync(() =>
