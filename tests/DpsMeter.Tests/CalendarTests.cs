@@ -13,9 +13,9 @@ public class CalendarTests
     private static async Task<GameEventCalendar> LoadShippedAsync()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(directory.FullName, "003_DpsMeterDesktop")))
+        while (!Directory.Exists(Path.Combine(directory.FullName, "DpsMeter.Desktop")))
             directory = directory.Parent!;
-        await using var stream = File.OpenRead(Path.Combine(directory.FullName, "003_DpsMeterDesktop", "Assets", "Data", "event-calendar-global.json"));
+        await using var stream = File.OpenRead(Path.Combine(directory.FullName, "DpsMeter.Desktop", "Assets", "Data", "event-calendar-global.json"));
         return await GameEventCalendar.LoadAsync(stream);
     }
 
