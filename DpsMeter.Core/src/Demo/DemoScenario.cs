@@ -9,8 +9,8 @@ public static class DemoScenario
 {
     public static IReadOnlyList<CombatEvent> CreateEvents()
     {
-        // The fight is placed 32 seconds in the past so the final death event lands at the current
-        // time.
+        // The fight is placed 32 seconds in the past so the final combat-end event lands at the
+        // current time.
         var start = DateTimeOffset.UtcNow.AddSeconds(-32);
         var events = new List<CombatEvent>();
         string[] names = ["Aelys", "Kairon", "Nyxë", "Thalion", "Liriel", "Sayo"];

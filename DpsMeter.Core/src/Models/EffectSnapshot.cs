@@ -8,7 +8,7 @@ namespace DpsMeter.Core.Models;
 /// <param name="Name">Display name, if resolved.</param>
 /// <param name="IsDebuff">True for debuffs; false for buffs.</param>
 /// <param name="UptimeSeconds">Seconds the effect was active.</param>
-/// <param name="UptimePercent">UptimeSeconds / total timeline duration; 0..1.</param>
+/// <param name="UptimePercent">UptimeSeconds / total timeline duration, in percent; 0..100.</param>
 /// <param name="Applications">Number of distinct applications recorded for this effect.</param>
 /// <param name="SourceId">Id of the character that applied the effect.</param>
 public sealed record EffectSnapshot(

@@ -7,7 +7,7 @@ namespace DpsMeter.Core.Models;
 /// <param name="GroupId">Group id.</param>
 /// <param name="Kind">Whether the roster was a party or a raid.</param>
 /// <param name="Members">Members in packet order.</param>
-/// <param name="IsComplete">True when decoding completed cleanly.</param>
+/// <param name="IsComplete">True when the roster lists the whole group rather than a partial update.</param>
 public sealed record GroupRosterObserved(
     DateTimeOffset Timestamp,
     long GroupId,
