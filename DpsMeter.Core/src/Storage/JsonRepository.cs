@@ -261,7 +261,7 @@ public sealed class JsonRepository
     private static SemaphoreSlim FileGate(string path)
         => CommitGates[(uint)StringComparer.OrdinalIgnoreCase.GetHashCode(Path.GetFullPath(path)) % CommitGates.Length];
 
-    // The reader holds the same lane as the writer's commit while opening the
+    // The reader holds the same gate as the writer's commit while opening the
     // file, so it never opens a half-replaced file.
     private static async Task<FileStream> OpenSnapshotReaderAsync(string path, CancellationToken cancellationToken)
     {
@@ -303,7 +303,7 @@ public sealed class JsonRepository
             try
             {
                 // A cancelled request can be withdrawn while queued for the
-                // per-file lane. From here on, File.Replace/Move is the single
+                // per-file gate. From here on, File.Replace/Move is the single
                 // point of no return.
                 cancellationToken.ThrowIfCancellationRequested();
                 // File.Replace needs an existing target, so the first write of a path uses Move
