@@ -794,19 +794,19 @@ public sealed class CombatEngine
                                        observation.IsPlayer is not null;
             var observedRelationshipCurrent = usesObservedIdentity ||
                                                observation.Timestamp >= (previous?.BossIdentityObservedAt ?? default);
-            var creatureIsKnownBoss = (usesObservedIdentity || observation.IsBoss) && observedRelationshipCurrent;
+            var usesObservedBossFlag = (usesObservedIdentity || observation.IsBoss) && observedRelationshipCurrent;
             var entity = new EntityInfo(
                 observation.ActorName ?? previous?.Name ?? $"Entité #{observation.ActorId}",
                 observation.ClassName ?? previous?.ClassName ?? "Inconnue",
                 (usesObservedIdentity && observedRelationshipCurrent
                     ? observation.IsPlayer
                     : null) ?? previous?.IsPlayer,
-                creatureIsKnownBoss ? observation.IsBoss : previous?.IsBoss ?? false)
+                usesObservedBossFlag ? observation.IsBoss : previous?.IsBoss ?? false)
             {
                 IdentityObservedAt = usesObservedIdentity && observedRelationshipCurrent
                     ? observation.Timestamp
                     : previous?.IdentityObservedAt,
-                BossIdentityObservedAt = creatureIsKnownBoss ? observation.Timestamp : previous?.BossIdentityObservedAt ?? default,
+                BossIdentityObservedAt = usesObservedBossFlag ? observation.Timestamp : previous?.BossIdentityObservedAt ?? default,
                 CurrentHp = previous?.CurrentHp,
                 MaxHp = previous?.MaxHp,
                 IsLocalPlayer = observation.IsLocalPlayer ?? previous?.IsLocalPlayer ?? false,
@@ -877,9 +877,9 @@ public sealed class CombatEngine
         e.CurrentHp is null or >= 0 &&
         e.MaxHp is null or >= 0 &&
         (e.CurrentHp is null || e.MaxHp is null || e.CurrentHp <= e.MaxHp) &&
-        ((e.Kind is not (CombatEventKind.Heal or CombatEventKind.SkillCast)) ||
+        (e.Kind is not (CombatEventKind.Heal or CombatEventKind.SkillCast) ||
          !e.IsSourceUnknown || e.TargetId > 0) &&
-        ((e.Kind is not (CombatEventKind.Damage or CombatEventKind.Heal or CombatEventKind.SkillCast or CombatEventKind.BuffApplied or CombatEventKind.Interrupt)) ||
+        (e.Kind is not (CombatEventKind.Damage or CombatEventKind.Heal or CombatEventKind.SkillCast or CombatEventKind.BuffApplied or CombatEventKind.Interrupt) ||
          e.ActorId > 0 ||
          e.IsSourceUnknown && e.TargetId > 0 && (e.Kind is CombatEventKind.Heal or CombatEventKind.SkillCast));
 }
