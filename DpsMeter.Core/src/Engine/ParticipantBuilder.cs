@@ -12,7 +12,7 @@ internal sealed class ParticipantBuilder
     private DateTimeOffset sessionStart;
     private (DateTimeOffset Start, DateTimeOffset Expires)? activeWindow;
     private double completedActivitySeconds;
-    private readonly Queue<(DateTimeOffset Second, decimal Amount)> peakWindow = new();
+    private readonly Queue<(DateTimeOffset At, decimal Amount)> peakWindow = new();
     private DateTimeOffset? latestPeakAt;
     private decimal latestPeakAmount;
     private decimal windowDamage, peakDamage;
@@ -156,7 +156,7 @@ internal sealed class ParticipantBuilder
         latestPeakAt = at;
         // Buckets three or more seconds older than the current event are dropped. The window then
         // holds only buckets less than 3 s back, plus the current timestamp.
-        while (peakWindow.TryPeek(out var oldest) && (at - oldest.Second).TotalSeconds >= 3)
+        while (peakWindow.TryPeek(out var oldest) && (at - oldest.At).TotalSeconds >= 3)
             windowDamage -= peakWindow.Dequeue().Amount;
         latestPeakAmount += amount;
         windowDamage += amount;
