@@ -37,7 +37,7 @@ internal sealed class EffectAccumulator
             // several.
             _sources.Add(e.IsSourceUnknown ? 0 : e.ActorId);
             // Without a duration, the effect stays open until a removal event.
-            var expires = e.Duration is { } du ? TimeWindows.AddClamped(e.Timestamp, du) : DateTimeOffset.MaxValue;
+            var expires = e.Duration is { } duration ? TimeWindows.AddClamped(e.Timestamp, duration) : DateTimeOffset.MaxValue;
             // A positive instance id drops the actor from the key, so a re-application by anyone
             // replaces that instance's interval; without an id, each actor keeps its own interval
             // on the target.

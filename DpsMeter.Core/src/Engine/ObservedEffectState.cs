@@ -63,10 +63,10 @@ internal sealed class ObservedEffectState
     public void BeginScene(DateTimeOffset at)
     {
         // Drops gains and removals seen before the scene start.
-        foreach (EffectKey expired in active.Where(pair => pair.Value.Timestamp < at).Select(pair => pair.Key).ToArray())
-            active.Remove(expired);
-        foreach (EffectKey expired in removals.Where(pair => pair.Value < at).Select(pair => pair.Key).ToArray())
-            removals.Remove(expired);
+        foreach (EffectKey stale in active.Where(pair => pair.Value.Timestamp < at).Select(pair => pair.Key).ToArray())
+            active.Remove(stale);
+        foreach (EffectKey stale in removals.Where(pair => pair.Value < at).Select(pair => pair.Key).ToArray())
+            removals.Remove(stale);
         WasTruncated = false;
     }
 
