@@ -81,12 +81,11 @@ internal static class ParticipantMerge
         };
         // Records without hits are ignored, but one hit record with an unknown minimum makes the
         // merged minimum unknown.
-        merged = merged with
+        return merged with
         {
             Minimum = observed.Length == 0 || observed.Any(s => s.Minimum is null) ? null : observed.Min(s => s.Minimum),
             Maximum = observed.Length == 0 || observed.Any(s => s.Maximum is null) ? null : observed.Max(s => s.Maximum)
         };
-        return merged;
     }
 
     private static SkillSnapshot MergeSkill(IEnumerable<SkillSnapshot> skills, int maximumEvents)
@@ -105,14 +104,13 @@ internal static class ParticipantMerge
         };
         // Here any record with an unknown value makes the result unknown, even one without hits;
         // if no record has hits the minimum is 0.
-        merged = merged with
+        return merged with
         {
             Minimum = all.Any(s => s.Minimum is null) ? null : all.Where(s => s.Hits > 0).Select(s => s.Minimum).DefaultIfEmpty(0).Min(),
             Maximum = all.Any(s => s.Maximum is null) ? null : all.Max(s => s.Maximum),
             // Events are ordered by time and only the newest maximumEvents are kept.
             Events = all.SelectMany(s => s.Events).OrderBy(e => e.Timestamp).TakeLast(maximumEvents).ToArray()
         };
-        return merged;
     }
 
     /// <summary>
