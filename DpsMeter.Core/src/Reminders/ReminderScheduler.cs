@@ -160,7 +160,7 @@ public sealed class ReminderScheduler
                     // are not raised again later.
                     if (now - due <= maximumLateAlert)
                     {
-                        MarkObservedThresholds(occurrence, now);
+                        MarkObservedLeads(occurrence, now);
                         // This delay is the time left before the start, measured from the snooze
                         // due time, with a floor of zero. For example, with a start at 12:00 and a
                         // snooze until 11:58, the delay is two minutes.
@@ -237,7 +237,7 @@ public sealed class ReminderScheduler
         }
     }
 
-    private void MarkObservedThresholds(Occurrence occurrence, DateTimeOffset now)
+    private void MarkObservedLeads(Occurrence occurrence, DateTimeOffset now)
     {
         foreach (TimeSpan lead in LeadsFor(occurrence.Event))
             if (DueAt(occurrence.Event.StartsAtUtc, lead) <= now)
