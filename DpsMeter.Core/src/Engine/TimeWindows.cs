@@ -1,7 +1,7 @@
 namespace DpsMeter.Core.Engine;
 
 /// <summary>
-/// Overflow-safe time arithmetic for engine and sampler windows. Adding a
+/// Overflow-safe time arithmetic for the engine's windows. Adding a
 /// duration near DateTimeOffset.MaxValue can overflow; this helper clamps at
 /// MaxValue instead of throwing.
 /// </summary>
