@@ -3,7 +3,7 @@ using DpsMeter.Core.Models;
 
 namespace DpsMeter.Desktop.Presentation;
 
-/// <summary>Pure logic used by the native and overlay meters.</summary>
+/// <summary>Pure logic used by the meter and its windows.</summary>
 public static class MeterProjection
 {
     private static readonly CultureInfo French = CultureInfo.GetCultureInfo("fr-FR");
@@ -91,7 +91,7 @@ public static class MeterProjection
             firstAvailable ??= metric;
         }
 
-        // Damage is returned even when it is not in the visible list.
+        // Dps is returned even when it is not in the visible list.
         return firstAvailable ?? MeterMetric.Dps;
     }
 
@@ -113,7 +113,7 @@ public static class MeterProjection
         defaults["Inconnu"] = defaults["Inconnue"];
         return defaults;
     }
-    /// <summary>Accepts only players whose class is reliably confirmed; never classes their mob mates as players.</summary>
+    /// <summary>Accepts participants flagged as players, or unflagged ones of a known class; never one flagged as not a player.</summary>
     public static bool IsConfirmedPlayer(ParticipantSnapshot player) =>
         player.IsPlayer != false && (player.IsPlayer == true || DefaultColors.Keys.Any(name => !name.StartsWith("Inconn", StringComparison.OrdinalIgnoreCase) && string.Equals(name, player.ClassName, StringComparison.OrdinalIgnoreCase)));
 
@@ -131,7 +131,7 @@ public static class MeterProjection
     public static IReadOnlyList<RankingRow> Rank(CombatSnapshot snapshot, MeterMetric metric, AppSettings settings,
         bool includeUnknown = false, CombatSnapshot? bossReference = null)
     {
-        // The boss and damage scope apply only to the Damage metric. Other metrics use the raw
+        // The boss and damage scope apply only to the Dps metric. Other metrics use the raw
         // participant values.
         var boss = metric == MeterMetric.Dps ? SelectMainBoss(bossReference ?? snapshot) : null;
         var damageScope = metric == MeterMetric.Dps ? EncounterDamageScope.Create(bossReference ?? snapshot) : null;
@@ -160,7 +160,7 @@ public static class MeterProjection
         // When the top value is 0 or less, every fraction is 0.
         var maximum = values.Length == 0 ? 0 : values[0].Value;
         // Ranks are 1-based and distinct even for equal values. A zero duration still gives a rate
-        // window for Damage, Hps, Taken and Absorbed, but a negative duration never does.
+        // window for Dps, Hps, Taken and Absorbed, but a negative duration never does.
         return values.Select((x, i) => new RankingRow(i + 1, x.Participant, x.Value, Rate(x.Participant, metric, snapshot.DurationSeconds),
             maximum > 0 ? x.Value / maximum : 0, ResolveColor(x.Participant, settings), metric)
         {
