@@ -49,7 +49,7 @@ internal static class NextBossProjection
         // spawned or unscheduled one wins, and the next filter then drops it. Only future,
         // unspawned, scheduled timers remain. They are sorted by start, boss id, then identity so
         // ties keep a stable order.
-        var items = timers.Where(timer => timer.SourceOpcode == 401)
+        var items = timers.Where(timer => timer.SourceOpcode == (int)MessageType.ChildEventTimeNotify)
             .Select(timer => (Timer: timer, Key: ParseTimerKey(timer.EventId)))
             .Where(item => item.Key is not null)
             .Cast<(WorldTimerObserved Timer, TimerKey Key)>()
