@@ -9,7 +9,7 @@ public sealed record WindowChoice(string Key, string Label);
 
 public sealed class NextBossChoice(string key, string name, BossLootGrade grade, int? regionId, bool selected, Action<NextBossChoice> changed) : ObservableObject
 {
-    private bool enabled = selected;
+    private bool isSelected = selected;
 
     public string Key => key;
     public string Name => name;
@@ -29,19 +29,19 @@ public sealed class NextBossChoice(string key, string name, BossLootGrade grade,
     /// </summary>
     public string Color => grade switch
     {
-        DpsMeter.Core.Models.BossLootGrade.Green => "#51D878",
-        DpsMeter.Core.Models.BossLootGrade.Blue => "#66ADFF",
-        DpsMeter.Core.Models.BossLootGrade.Gold => "#F3CC59",
+        BossLootGrade.Green => "#51D878",
+        BossLootGrade.Blue => "#66ADFF",
+        BossLootGrade.Gold => "#F3CC59",
         _ => "#A5B0BB"
     };
 
     public bool Selected
     {
-        get => enabled;
+        get => isSelected;
         set
         {
             // Notifies the owner only on a real change.
-            if (!Set(ref enabled, value)) return;
+            if (!Set(ref isSelected, value)) return;
             changed(this);
         }
     }

@@ -36,17 +36,17 @@ public sealed class SoundCategoryChoice(string key, string label, ReminderSoundC
 
 public sealed class BossReminderChoice(string key, string name, bool selected, Action<BossReminderChoice> changed) : ObservableObject
 {
-    private bool enabled = selected;
+    private bool isSelected = selected;
 
     public string Key => key;
     public string Name => name;
 
     public bool Selected
     {
-        get => enabled;
+        get => isSelected;
         set
         {
-            if (!Set(ref enabled, value)) return;
+            if (!Set(ref isSelected, value)) return;
             // Passes itself so one shared handler can tell which boss changed.
             changed(this);
         }
@@ -63,9 +63,9 @@ public sealed class ColorChoice(string key, string color) : ObservableObject
 
 public sealed class MetricChoice(string key, string label, bool selected) : ObservableObject
 {
-    private bool enabled = selected;
+    private bool isSelected = selected;
 
     public string Key => key;
     public string Label => label;
-    public bool Selected { get => enabled; set => Set(ref enabled, value); }
+    public bool Selected { get => isSelected; set => Set(ref isSelected, value); }
 }
