@@ -523,7 +523,7 @@ public sealed class SettingsViewModel : ObservableObject
         // Non-finite input becomes 1.0, and other values are clamped to 0.7–1.6. Example: 2.0
         // becomes 1.6.
         set => Change(double.IsFinite(value) ? Math.Clamp(value, 0.7, 1.6) : 1.0,
-            Draft.NextBossWindowScale, current => Draft.NextBossWindowScale = current);
+            Draft.NextBossWindowScale, v => Draft.NextBossWindowScale = v);
     }
 
     public bool NextBossGreen { get => IncludesGrade(BossLootGrade.Green); set => SetGrade(BossLootGrade.Green, value); }
@@ -548,8 +548,8 @@ public sealed class SettingsViewModel : ObservableObject
     private void SetGrade(BossLootGrade grade, bool enabled)
     {
         if (IncludesGrade(grade) == enabled) return;
-        var selected = (Draft.NextBossSelectedGrades?.ToHashSet()
-            ?? Enum.GetValues<BossLootGrade>().ToHashSet());
+        var selected = Draft.NextBossSelectedGrades?.ToHashSet()
+            ?? Enum.GetValues<BossLootGrade>().ToHashSet();
         if (enabled) selected.Add(grade); else selected.Remove(grade);
         // When every grade is selected, null is stored, keeping the "all" form.
         Draft.NextBossSelectedGrades = selected.Count == Enum.GetValues<BossLootGrade>().Length
