@@ -4,7 +4,7 @@ using DpsMeter.Core.Models;
 namespace DpsMeter.Desktop.ViewModels;
 
 /// <summary>
-/// One row of the damage detail list. Skill adds the cast and hit counts.
+/// One row of the detail list. Skill adds the cast and hit counts.
 /// </summary>
 public sealed record DetailRow(string Name, string Amount, string Share, double Ratio, string Color, SkillSnapshot? Skill = null)
 {

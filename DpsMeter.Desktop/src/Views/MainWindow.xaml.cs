@@ -25,7 +25,7 @@ public partial class MainWindow : Window {
             var expected = CompactHeight(app.Session.Settings);
             if (Math.Abs(Height - expected) > 0.1) Height = expected;
         };
-        // Closing only hides the request: unless already exiting, the close is cancelled and Exit
+        // Closing the meter exits the app: unless already exiting, the close is cancelled and Exit
         // is queued to run after this handler returns.
         Closing += (_, e) => { if (!app.IsExiting) { e.Cancel = true; Dispatcher.BeginInvoke(new Action(app.Exit)); } };
         LocationChanged += (_, _) => app.ScheduleSavePosition();
