@@ -18,7 +18,7 @@ function Write-JsonFile([string]$Path, [hashtable]$Value) {
     Move-Item -LiteralPath $temporary -Destination $Path -Force
 }
 
-function Get-Hex([byte[]]$Bytes) {
+function Get-Sha256Hex([byte[]]$Bytes) {
     return [System.BitConverter]::ToString($sha256.ComputeHash($Bytes)).Replace('-', '')
 }
 
@@ -26,12 +26,12 @@ $readyPath = Join-Path (Split-Path -Parent $PlanPath) 'ready.json'
 try {
     # The plan is read once: the bytes hashed are the bytes parsed.
     $planBytes = [System.IO.File]::ReadAllBytes($PlanPath)
-    if ((Get-Hex $planBytes) -ne $ExpectedPlanSha256) { throw "Le plan de mise à jour a changé ; le compteur reste ouvert." }
+    if ((Get-Sha256Hex $planBytes) -ne $ExpectedPlanSha256) { throw "Le plan de mise à jour a changé ; le compteur reste ouvert." }
     $plan = $utf8.GetString($planBytes) | ConvertFrom-Json
     if ($plan.schemaVersion -ne 1) { throw "Plan de mise à jour inconnu ; le compteur reste ouvert." }
     $statusPath = Join-Path $plan.dataRoot 'updates\last-install-status.json'
     # The same mutex as UpdateInstaller.PreparePlan: one update at a time per install folder.
-    $mutexName = 'Local\VaeMeter.Update.' + (Get-Hex ([System.Text.Encoding]::UTF8.GetBytes($plan.installDirectory.ToUpperInvariant())))
+    $mutexName = 'Local\VaeMeter.Update.' + (Get-Sha256Hex ([System.Text.Encoding]::UTF8.GetBytes($plan.installDirectory.ToUpperInvariant())))
     $mutex = New-Object System.Threading.Mutex -ArgumentList $false, $mutexName
     try { $owned = $mutex.WaitOne(0) } catch [System.Threading.AbandonedMutexException] { $owned = $true }
     if (-not $owned) { throw "Une mise à jour est déjà en cours pour cette installation." }
