@@ -207,9 +207,9 @@ public sealed class AppUpdateService : IDisposable
                 bool busy = !CanRestart();
                 // No local player yet, yet a game session fingerprint is present. This counts as
                 // busy, like a blocked restart.
-                bool observedFight = app.Session.WorldSnapshot.LocalPlayerId is null
+                bool gameWithoutLocalPlayer = app.Session.WorldSnapshot.LocalPlayerId is null
                     && GameSessionFingerprint.Read() is not null;
-                if (busy || observedFight)
+                if (busy || gameWithoutLocalPlayer)
                 {
                     lastBusy = DateTimeOffset.UtcNow;
                 }
@@ -217,7 +217,7 @@ public sealed class AppUpdateService : IDisposable
                 var idleGrace = TimeSpan.FromMinutes(1);
                 // Any busy sample resets the clock. Busy at t=0 and idle afterwards gives the
                 // earliest install at t=60 s.
-                return !busy && !observedFight && DateTimeOffset.UtcNow - lastBusy >= idleGrace;
+                return !busy && !gameWithoutLocalPlayer && DateTimeOffset.UtcNow - lastBusy >= idleGrace;
             }, DispatcherPriority.Background, token);
 
             if (ready)
