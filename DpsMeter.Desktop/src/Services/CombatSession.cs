@@ -333,7 +333,7 @@ public sealed class CombatSession : IDisposable
         captureEvents.Clear(); summonOwners.Clear(); summonObservedAt.Clear(); lastSceneBoundary = default;
         Refresh(); SetStatus("Relecture de capture : " + Path.GetFileName(path));
         work = new CancellationTokenSource();
-        var replay = work.Token;
+        var replayToken = work.Token;
         try
         {
             Volatile.Write(ref acceptEvents, 1);
@@ -348,8 +348,8 @@ public sealed class CombatSession : IDisposable
         }
         // A replay cancelled by StopCapture leaves the status and the flag to the capture, demo or
         // history that replaced it.
-        catch (Exception exception) { if (!replay.IsCancellationRequested) SetStatus("Relecture : " + CaptureStartupError.Describe(exception)); }
-        finally { if (!replay.IsCancellationRequested) Volatile.Write(ref acceptEvents, 0); }
+        catch (Exception exception) { if (!replayToken.IsCancellationRequested) SetStatus("Relecture : " + CaptureStartupError.Describe(exception)); }
+        finally { if (!replayToken.IsCancellationRequested) Volatile.Write(ref acceptEvents, 0); }
     }
 
     private void DrainCaptureEvents(int maximum = 5_000)
