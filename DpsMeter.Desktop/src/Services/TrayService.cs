@@ -8,13 +8,13 @@ public sealed class TrayService : IDisposable
 {
     private readonly NotifyIcon icon;
     private readonly ContextMenuStrip menu;
-    private readonly Icon trayIcon;
+    private readonly Icon applicationIcon;
     private bool checkingUpdates;
     private bool disposed;
 
     public TrayService(AppCoordinator app)
     {
-        trayIcon = LoadApplicationIcon();
+        applicationIcon = LoadApplicationIcon();
         menu = new ContextMenuStrip
         {
             BackColor = Color.FromArgb(23, 36, 45),
@@ -82,7 +82,7 @@ public sealed class TrayService : IDisposable
 
         icon = new NotifyIcon
         {
-            Icon = trayIcon,
+            Icon = applicationIcon,
             Text = "Vae Meter · GLOBAL",
             ContextMenuStrip = menu,
             Visible = true
@@ -115,7 +115,7 @@ public sealed class TrayService : IDisposable
         icon.Visible = false;
         icon.Dispose();
         menu.Dispose();
-        trayIcon.Dispose();
+        applicationIcon.Dispose();
     }
 
     /// <summary>
