@@ -57,8 +57,8 @@ internal static class PackageVerification
             {
                 // The hash covers the whole freshly opened stream and is written as uppercase hex.
                 updaterHash = Convert.ToHexString(SHA256.HashData(updaterScript!));
-                var verification = Path.GetFullPath(outputPath);
-                await File.WriteAllTextAsync(verification, JsonSerializer.Serialize(
+                var reportPath = Path.GetFullPath(outputPath);
+                await File.WriteAllTextAsync(reportPath, JsonSerializer.Serialize(
                     new
                     {
                         Build = Updates.UpdateBuild.Current,
