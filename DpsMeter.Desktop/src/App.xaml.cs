@@ -20,7 +20,7 @@ public partial class App:Application
  AppUpdateService? updates;
  string[] launchArguments=[];
  string launchWorkingDirectory="";
- System.Diagnostics.ProcessStartInfo? pendingRestart;
+ ProcessStartInfo? pendingRestart;
  NpcapInstallationState npcapState=NpcapInstallationState.Unavailable;
  bool npcapSetupCompleted;
  readonly CancellationTokenSource npcapSetupLifetime=new();

@@ -31,9 +31,9 @@ public static class ScreenshotService
         {
             drawing.DrawRectangle(new SolidColorBrush(Color.FromRgb(35, 45, 60)), null,
                 new Rect(0, 0, combinedWidth, combinedHeight));
-            drawing.DrawImage(main, new System.Windows.Rect(
+            drawing.DrawImage(main, new Rect(
                 0, 0, main.PixelWidth, main.PixelHeight));
-            drawing.DrawImage(detail, new System.Windows.Rect(
+            drawing.DrawImage(detail, new Rect(
                 0, main.PixelHeight + 18, detail.PixelWidth, detail.PixelHeight));
         }
         var combined = new RenderTargetBitmap(
