@@ -47,7 +47,7 @@ public sealed class AppUpdateService : IDisposable
     {
         // Ignore the automatic service outside the distributed executable. `dotnet test`
         // executes an attached assembly as `dotnet <app>.dll`; treating that process as an
-        // update candidate downloaded artifacts into the repository's test output.
+        // update candidate would download artifacts into the repository's test output.
         if (Volatile.Read(ref disposed) != 0 || string.Equals(
             Path.GetFileName(Environment.ProcessPath),
             "dotnet.exe",
@@ -176,8 +176,8 @@ public sealed class AppUpdateService : IDisposable
         }
         catch (OperationCanceledException) when (!token.IsCancellationRequested)
         {
-            // A newer check cancelled this offer before the user accepted it. Stay quiet; the
-            // current process is still at a safe point and explicit checks report occupation.
+            // A download timeout, or another cancellation not from the token, ended the offer. Stay
+            // quiet; the current process is still at a safe point and explicit checks report occupation.
         }
         catch (Exception exception)
             when (exception is IOException or InvalidDataException or HttpRequestException or UnauthorizedAccessException or TimeoutException)
