@@ -365,8 +365,8 @@ public sealed class CombatSession : IDisposable
             if (metadata is SceneChangedObserved { IsConfirmedBoundary: true } boundary
                 && boundary.Timestamp > lastSceneBoundary)
             {
-                // Metadata is applied immediately, but it must not draw its
-                // density/line/zone values into the previous live fight.
+                // Metadata is applied immediately, but it must not draw the new
+                // scene's values into the previous live fight.
                 engine.BeginScene(boundary.Timestamp);
                 // Summon mappings observed before the boundary are dropped, while mappings
                 // observed at or after it survive. ToArray lets the loop remove entries while it
@@ -387,8 +387,8 @@ public sealed class CombatSession : IDisposable
             World.Ingest(metadata);
             familiarProgress.Ingest(metadata);
             ObserveAbyssFarm(metadata);
-            // A group-join packet removes its participants from every player's list;
-            // it must resynchronize the offline gate even when no damage follows.
+            // A group roster gives its members to the engine as players and
+            // rebuilds the scope even when no damage follows.
             if (metadata is GroupRosterObserved roster)
             {
                 // Only positive actor ids are fed in as identities.
@@ -554,8 +554,8 @@ public sealed class CombatSession : IDisposable
         }
         dispatcher.BeginInvoke(() =>
         {
-            // A slow route-switch wait may return after new captures have
-            // started recording, so capture generation remains authoritative.
+            // A queued update may run after a new capture has started,
+            // so capture generation remains authoritative.
             if (current == Interlocked.Read(ref generation))
                 update();
         });
