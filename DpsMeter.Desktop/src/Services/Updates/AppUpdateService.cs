@@ -47,7 +47,7 @@ public sealed class AppUpdateService : IDisposable
     {
         // Ignore the automatic service outside the distributed executable. `dotnet test`
         // executes an attached assembly as `dotnet <app>.dll`; treating that process as an
-        // update candidate downloaded artifacts into the repository's test output.
+        // update candidate would download artifacts into the repository's test output.
         if (Volatile.Read(ref disposed) != 0 || string.Equals(
             Path.GetFileName(Environment.ProcessPath),
             "dotnet.exe",
@@ -176,8 +176,8 @@ public sealed class AppUpdateService : IDisposable
         }
         catch (OperationCanceledException) when (!token.IsCancellationRequested)
         {
-            // A newer check cancelled this offer before the user accepted it. Stay quiet; the
-            // current process is still at a safe point and explicit checks report occupation.
+            // A download timeout, or another cancellation not from the token, ended the offer. Stay
+            // quiet; the current process is still at a safe point and explicit checks report occupation.
         }
         catch (Exception exception)
             when (exception is IOException or InvalidDataException or HttpRequestException or UnauthorizedAccessException or TimeoutException)
@@ -207,9 +207,9 @@ public sealed class AppUpdateService : IDisposable
                 bool busy = !CanRestart();
                 // No local player yet, yet a game session fingerprint is present. This counts as
                 // busy, like a blocked restart.
-                bool observedFight = app.Session.WorldSnapshot.LocalPlayerId is null
+                bool gameWithoutLocalPlayer = app.Session.WorldSnapshot.LocalPlayerId is null
                     && GameSessionFingerprint.Read() is not null;
-                if (busy || observedFight)
+                if (busy || gameWithoutLocalPlayer)
                 {
                     lastBusy = DateTimeOffset.UtcNow;
                 }
@@ -217,7 +217,7 @@ public sealed class AppUpdateService : IDisposable
                 var idleGrace = TimeSpan.FromMinutes(1);
                 // Any busy sample resets the clock. Busy at t=0 and idle afterwards gives the
                 // earliest install at t=60 s.
-                return !busy && !observedFight && DateTimeOffset.UtcNow - lastBusy >= idleGrace;
+                return !busy && !gameWithoutLocalPlayer && DateTimeOffset.UtcNow - lastBusy >= idleGrace;
             }, DispatcherPriority.Background, token);
 
             if (ready)
